@@ -18,6 +18,11 @@ namespace ASN1Lib
 
         }
 
+        public Asn1TLV(uint t)
+        {
+            tag = t;
+        }
+
         public Asn1TLV(uint t, byte[] v)
         {
             tag = t;

@@ -194,7 +194,7 @@ namespace ASN1Lib
             {
                 return null;
             }
-            if (tlv.valList[2].tag != 0x04)
+            if (tlv.valList[2].tag != 0x80)
             {
                 return null;
             }

@@ -5,7 +5,7 @@ namespace PKCS11Wrapper
     /// <summary>
     /// Group of constants used as result of method call or as parameters in future PKCS#11 wrapper functions
     /// </summary>
-    static class Pkcs11Const
+    public static class Pkcs11Const
     {
         // Cryptoki API version
         public const uint CRYPTOKI_VERSION_MAJOR = 2;
@@ -36,6 +36,9 @@ namespace PKCS11Wrapper
         /// yet".
         /// </summary>
         public const uint CK_INVALID_HANDLE = 0;
+
+        // dlopen: symbole biblioteki wiązane przy pierwszym użyciu
+        public const int RTLD_LAZY = 0x00001;
 
         // Notification state (they are called as events in .NET - typesafe as seen in "System.Windows.Forms")
         public const uint CKN_SURRENDER = 0;

@@ -132,7 +132,7 @@ namespace PKCS11Wrapper
                         libHandle = LoadLibrary(libraryFileName);
                         if (libHandle == IntPtr.Zero)
                         {
-                            return WinDef.CKR_GENERAL_ERROR;
+                            return Pkcs11Const.CKR_GENERAL_ERROR;
                         }
                         //Wskaźnik na C_GetFunctionList
                         funcPtr = GetProcAddress(libHandle, "C_GetFunctionList");
@@ -140,7 +140,7 @@ namespace PKCS11Wrapper
                         {
                             FreeLibrary(libHandle);
                             libHandle = IntPtr.Zero;
-                            return WinDef.CKR_FUNCTION_FAILED;
+                            return Pkcs11Const.CKR_FUNCTION_FAILED;
                         }
                         // C_GetFunctionList is the only entry point required here. The rest of the
                         // standard API is reached through the table it returns.
@@ -149,11 +149,11 @@ namespace PKCS11Wrapper
                         funcPtr = IntPtr.Zero;
                         // funcPtr is reset first so that a failed call cannot leave a stale symbol
                         // address in it.
-                        if (C_GetFunctionList(ref funcPtr) != WinDef.CKR_OK)
+                        if (C_GetFunctionList(ref funcPtr) != Pkcs11Const.CKR_OK)
                         {
                             FreeLibrary(libHandle);
                             libHandle = IntPtr.Zero;
-                            return WinDef.CKR_FUNCTION_FAILED;
+                            return Pkcs11Const.CKR_FUNCTION_FAILED;
                         }
                         //Kopiujemy tabelę do strukturki
                         nativeFunc = (NativeFunctionListStruct)Marshal.PtrToStructure(funcPtr, typeof(NativeFunctionListStruct));
@@ -180,17 +180,17 @@ namespace PKCS11Wrapper
                         {
                             extraFunc.C_SetCAN = (NC_SetCAN)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_SetCAN));
                         }
-                        return WinDef.CKR_OK;
+                        return Pkcs11Const.CKR_OK;
                     }
                 // RTLD_LAZY defers resolving the library's own symbols until first use. A missing
                 // dependency may therefore fail at call time rather than here.
                 default:
                     {
                         //Ładujemy bibliotekę Linux .so.
-                        libHandle = dlopen(libraryFileName, WinDef.RTLD_LAZY);
+                        libHandle = dlopen(libraryFileName, Pkcs11Const.RTLD_LAZY);
                         if (libHandle == IntPtr.Zero)
                         {
-                            return WinDef.CKR_GENERAL_ERROR;
+                            return Pkcs11Const.CKR_GENERAL_ERROR;
                         }
                         //Wskaźnik na C_GetFunctionList
                         funcPtr = dlsym(libHandle, "C_GetFunctionList");
@@ -198,16 +198,16 @@ namespace PKCS11Wrapper
                         {
                             dlclose(libHandle);
                             libHandle = IntPtr.Zero;
-                            return WinDef.CKR_FUNCTION_FAILED;
+                            return Pkcs11Const.CKR_FUNCTION_FAILED;
                         }
                         NC_GetFunctionList C_GetFunctionList = (NC_GetFunctionList)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_GetFunctionList));
                         //Pobieramy tabelę funkcji PKCS#11
                         funcPtr = IntPtr.Zero;
-                        if (C_GetFunctionList(ref funcPtr) != WinDef.CKR_OK)
+                        if (C_GetFunctionList(ref funcPtr) != Pkcs11Const.CKR_OK)
                         {
                             dlclose(libHandle);
                             libHandle = IntPtr.Zero;
-                            return WinDef.CKR_FUNCTION_FAILED;
+                            return Pkcs11Const.CKR_FUNCTION_FAILED;
                         }
                         //Kopiujemy tabelę do strukturki
                         nativeFunc = (NativeFunctionListStruct)Marshal.PtrToStructure(funcPtr, typeof(NativeFunctionListStruct));
@@ -225,7 +225,7 @@ namespace PKCS11Wrapper
                         {
                             extraFunc.C_SetAuthenticationMode = (NC_SetAuthenticationMode)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_SetAuthenticationMode));
                         }
-                        return WinDef.CKR_OK;
+                        return Pkcs11Const.CKR_OK;
                     }
             }
         }
@@ -239,7 +239,7 @@ namespace PKCS11Wrapper
             if (libHandle == IntPtr.Zero)
             {
                 //Biblioteka nie jest załadowana
-                return WinDef.CKR_FUNCTION_FAILED;
+                return Pkcs11Const.CKR_FUNCTION_FAILED;
             }
             //Sprawdzamy platformę
             PlatformID platId = Environment.OSVersion.Platform;
@@ -268,7 +268,7 @@ namespace PKCS11Wrapper
             //Kasujemy referencje do funkcji
             nativeFunc = new NativeFunctionListStruct();
             extraFunc = new ExtraFunctionListStruct();
-            return WinDef.CKR_OK;
+            return Pkcs11Const.CKR_OK;
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace PKCS11Wrapper
                 // Convert.ToInt32 throws OverflowException for uint values above int.MaxValue,
                 // such as 0x80000000.
                 Marshal.WriteInt32(cAttr.pValue, Convert.ToInt32(wAttr.value));
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             if (wAttrTyp == typeof(int[]) || wAttrTyp == typeof(uint[]))
             {
@@ -68,21 +68,21 @@ namespace PKCS11Wrapper
                 cAttr.ulValueLen = (uint)(((int[])wAttr.value).Length * 4);
                 cAttr.pValue = Marshal.AllocHGlobal((int)cAttr.ulValueLen);
                 Marshal.Copy((int[])wAttr.value, 0, cAttr.pValue, ((int[])wAttr.value).Length);
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             if (wAttrTyp == typeof(byte))
             {
                 cAttr.ulValueLen = 1;
                 cAttr.pValue = Marshal.AllocHGlobal((int)cAttr.ulValueLen);
                 Marshal.WriteByte(cAttr.pValue, Convert.ToByte(wAttr.value));
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             if (wAttrTyp == typeof(byte[]))
             {
                 cAttr.ulValueLen = (uint)((byte[])wAttr.value).Length;
                 cAttr.pValue = Marshal.AllocHGlobal((int)cAttr.ulValueLen);
                 Marshal.Copy((byte[])wAttr.value, 0, cAttr.pValue, ((byte[])wAttr.value).Length);
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             if (wAttrTyp == typeof(string))
             {
@@ -90,10 +90,10 @@ namespace PKCS11Wrapper
                 cAttr.ulValueLen = (uint)tmp_val.Length;
                 cAttr.pValue = Marshal.AllocHGlobal((int)cAttr.ulValueLen);
                 Marshal.Copy(tmp_val, 0, cAttr.pValue, tmp_val.Length);
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             //Nieprawidłowy typ
-            return WinDef.CKR_ATTRIBUTE_TYPE_INVALID;
+            return Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID;
         }
 
         /// <summary>
@@ -105,19 +105,19 @@ namespace PKCS11Wrapper
             if (wkAttrs == null)
             {
                 ckAttrs = new CK_ATTRIBUTE[0];
-                return WinDef.CKR_OK;
+                return Pkcs11Const.CKR_OK;
             }
             ckAttrs = new CK_ATTRIBUTE[wkAttrs.Length];
             for (int i = 0; i < wkAttrs.Length; i++)
             {
                 uint rv = CreateCKAttributeFromWKAttribute(wkAttrs[i], ref ckAttrs[i]);
-                if (rv != WinDef.CKR_OK)
+                if (rv != Pkcs11Const.CKR_OK)
                 {
                     Pkcs11Utils.FreeCKAttributeValues(ref ckAttrs);
                     return rv;
                 }
             }
-            return WinDef.CKR_OK;
+            return Pkcs11Const.CKR_OK;
         }
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace PKCS11Wrapper
             wAttr.type = cAttr.type;
             // CK_UNAVAILABLE_INFORMATION means the token refused or lacks the attribute, and this
             // maps to a null value.
-            if (cAttr.ulValueLen == WinDef.CK_UNAVAILABLE_INFORMATION)
+            if (cAttr.ulValueLen == Pkcs11Const.CK_UNAVAILABLE_INFORMATION)
             {
                 //Wartość nieustawiona
                 wAttr.value = null;
@@ -141,25 +141,25 @@ namespace PKCS11Wrapper
             switch (cAttr.type)
             {
                 //typ CK_ULONG
-                case WinDef.CKA_CLASS:
-                case WinDef.CKA_CERTIFICATE_TYPE:
-                case WinDef.CKA_CERTIFICATE_CATEGORY:
-                case WinDef.CKA_JAVA_MIDP_SECURITY_DOMAIN:
-                case WinDef.CKA_KEY_TYPE:
-                case WinDef.CKA_MODULUS_BITS:
-                case WinDef.CKA_PRIME_BITS:
-                case WinDef.CKA_SUBPRIME_BITS:
-                case WinDef.CKA_VALUE_BITS:
-                case WinDef.CKA_VALUE_LEN:
-                case WinDef.CKA_KEY_GEN_MECHANISM:
-                case WinDef.CKA_HW_FEATURE_TYPE:
-                case WinDef.CKA_PIXEL_X:
-                case WinDef.CKA_PIXEL_Y:
-                case WinDef.CKA_RESOLUTION:
-                case WinDef.CKA_CHAR_ROWS:
-                case WinDef.CKA_CHAR_COLUMNS:
-                case WinDef.CKA_BITS_PER_PIXEL:
-                case WinDef.CKA_MECHANISM_TYPE:
+                case Pkcs11Const.CKA_CLASS:
+                case Pkcs11Const.CKA_CERTIFICATE_TYPE:
+                case Pkcs11Const.CKA_CERTIFICATE_CATEGORY:
+                case Pkcs11Const.CKA_JAVA_MIDP_SECURITY_DOMAIN:
+                case Pkcs11Const.CKA_KEY_TYPE:
+                case Pkcs11Const.CKA_MODULUS_BITS:
+                case Pkcs11Const.CKA_PRIME_BITS:
+                case Pkcs11Const.CKA_SUBPRIME_BITS:
+                case Pkcs11Const.CKA_VALUE_BITS:
+                case Pkcs11Const.CKA_VALUE_LEN:
+                case Pkcs11Const.CKA_KEY_GEN_MECHANISM:
+                case Pkcs11Const.CKA_HW_FEATURE_TYPE:
+                case Pkcs11Const.CKA_PIXEL_X:
+                case Pkcs11Const.CKA_PIXEL_Y:
+                case Pkcs11Const.CKA_RESOLUTION:
+                case Pkcs11Const.CKA_CHAR_ROWS:
+                case Pkcs11Const.CKA_CHAR_COLUMNS:
+                case Pkcs11Const.CKA_BITS_PER_PIXEL:
+                case Pkcs11Const.CKA_MECHANISM_TYPE:
                     {
                         if (cAttr.pValue == IntPtr.Zero)
                         {
@@ -181,7 +181,7 @@ namespace PKCS11Wrapper
                         break;
                     }
                 //typ CK_ULONG array
-                case WinDef.CKA_ALLOWED_MECHANISMS | WinDef.CKF_ARRAY_ATTRIBUTE:
+                case Pkcs11Const.CKA_ALLOWED_MECHANISMS | Pkcs11Const.CKF_ARRAY_ATTRIBUTE:
                     {
                         if (cAttr.pValue == IntPtr.Zero)
                         {
@@ -209,29 +209,29 @@ namespace PKCS11Wrapper
                         break;
                     }
                 //typ CK_BOOL
-                case WinDef.CKA_TOKEN:
-                case WinDef.CKA_PRIVATE:
-                case WinDef.CKA_TRUSTED:
-                case WinDef.CKA_SENSITIVE:
-                case WinDef.CKA_ENCRYPT:
-                case WinDef.CKA_DECRYPT:
-                case WinDef.CKA_WRAP:
-                case WinDef.CKA_UNWRAP:
-                case WinDef.CKA_SIGN:
-                case WinDef.CKA_SIGN_RECOVER:
-                case WinDef.CKA_VERIFY:
-                case WinDef.CKA_VERIFY_RECOVER:
-                case WinDef.CKA_DERIVE:
-                case WinDef.CKA_EXTRACTABLE:
-                case WinDef.CKA_LOCAL:
-                case WinDef.CKA_NEVER_EXTRACTABLE:
-                case WinDef.CKA_ALWAYS_SENSITIVE:
-                case WinDef.CKA_MODIFIABLE:
-                case WinDef.CKA_COPYABLE:
-                case WinDef.CKA_DESTROYABLE:
-                case WinDef.CKA_ALWAYS_AUTHENTICATE:
-                case WinDef.CKA_WRAP_WITH_TRUSTED:
-                case WinDef.CKA_COLOR:
+                case Pkcs11Const.CKA_TOKEN:
+                case Pkcs11Const.CKA_PRIVATE:
+                case Pkcs11Const.CKA_TRUSTED:
+                case Pkcs11Const.CKA_SENSITIVE:
+                case Pkcs11Const.CKA_ENCRYPT:
+                case Pkcs11Const.CKA_DECRYPT:
+                case Pkcs11Const.CKA_WRAP:
+                case Pkcs11Const.CKA_UNWRAP:
+                case Pkcs11Const.CKA_SIGN:
+                case Pkcs11Const.CKA_SIGN_RECOVER:
+                case Pkcs11Const.CKA_VERIFY:
+                case Pkcs11Const.CKA_VERIFY_RECOVER:
+                case Pkcs11Const.CKA_DERIVE:
+                case Pkcs11Const.CKA_EXTRACTABLE:
+                case Pkcs11Const.CKA_LOCAL:
+                case Pkcs11Const.CKA_NEVER_EXTRACTABLE:
+                case Pkcs11Const.CKA_ALWAYS_SENSITIVE:
+                case Pkcs11Const.CKA_MODIFIABLE:
+                case Pkcs11Const.CKA_COPYABLE:
+                case Pkcs11Const.CKA_DESTROYABLE:
+                case Pkcs11Const.CKA_ALWAYS_AUTHENTICATE:
+                case Pkcs11Const.CKA_WRAP_WITH_TRUSTED:
+                case Pkcs11Const.CKA_COLOR:
                     {
                         if (cAttr.pValue == IntPtr.Zero)
                         {
@@ -251,12 +251,12 @@ namespace PKCS11Wrapper
                         break;
                     }
                 //typ char*
-                case WinDef.CKA_LABEL:
-                case WinDef.CKA_APPLICATION:
-                case WinDef.CKA_URL:
-                case WinDef.CKA_CHAR_SETS:
-                case WinDef.CKA_ENCODING_METHODS:
-                case WinDef.CKA_MIME_TYPES:
+                case Pkcs11Const.CKA_LABEL:
+                case Pkcs11Const.CKA_APPLICATION:
+                case Pkcs11Const.CKA_URL:
+                case Pkcs11Const.CKA_CHAR_SETS:
+                case Pkcs11Const.CKA_ENCODING_METHODS:
+                case Pkcs11Const.CKA_MIME_TYPES:
                     {
                         if (cAttr.pValue == IntPtr.Zero)
                         {
@@ -356,7 +356,7 @@ namespace PKCS11Wrapper
         /// </summary>
         static public void AllocCKAttributeValue(ref CK_ATTRIBUTE attr)
         {
-            if (attr.ulValueLen == WinDef.CK_UNAVAILABLE_INFORMATION)
+            if (attr.ulValueLen == Pkcs11Const.CK_UNAVAILABLE_INFORMATION)
             {
                 attr.pValue = IntPtr.Zero;
                 return;
@@ -480,9 +480,9 @@ namespace PKCS11Wrapper
             else
             {
                 //Nieznany typ parametrów
-                return WinDef.CKR_MECHANISM_PARAM_INVALID;
+                return Pkcs11Const.CKR_MECHANISM_PARAM_INVALID;
             }
-            return WinDef.CKR_OK;
+            return Pkcs11Const.CKR_OK;
         }
 
         /// <summary>

@@ -585,5 +585,347 @@ namespace PKCS11Wrapper
         IntPtr pEncryptedPart,
         ref uint pulEncryptedPartLen);
 
+    /// <summary>
+    /// Native records of the cryptoki interface in the layout of the product's Windows platform:
+    /// every CK_ULONG is 32 bits wide and the records are packed to 1 byte, as the function table
+    /// above. Text fields are fixed-width and blank-padded.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_VERSION
+    {
+        public byte major;
+        public byte minor;
+    }
 
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public unsafe struct CK_INFO
+    {
+        public CK_VERSION cryptokiVersion;
+        public fixed byte manufacturerID[32];
+        public uint flags;
+        public fixed byte libraryDescription[32];
+        public CK_VERSION libraryVersion;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public unsafe struct CK_SLOT_INFO
+    {
+        public fixed byte slotDescription[64];
+        public fixed byte manufacturerID[32];
+        public uint flags;
+        public CK_VERSION hardwareVersion;
+        public CK_VERSION firmwareVersion;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public unsafe struct CK_TOKEN_INFO
+    {
+        public fixed byte label[32];
+        public fixed byte manufacturerID[32];
+        public fixed byte model[16];
+        public fixed byte serialNumber[16];
+        public uint flags;
+        public uint ulMaxSessionCount;
+        public uint ulSessionCount;
+        public uint ulMaxRwSessionCount;
+        public uint ulRwSessionCount;
+        public uint ulMaxPinLen;
+        public uint ulMinPinLen;
+        public uint ulTotalPublicMemory;
+        public uint ulFreePublicMemory;
+        public uint ulTotalPrivateMemory;
+        public uint ulFreePrivateMemory;
+        public CK_VERSION hardwareVersion;
+        public CK_VERSION firmwareVersion;
+        public fixed byte utcTime[16];
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_SESSION_INFO
+    {
+        public uint slotID;
+        public uint state;
+        public uint flags;
+        public uint ulDeviceError;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_MECHANISM_INFO
+    {
+        public uint ulMinKeySize;
+        public uint ulMaxKeySize;
+        public uint flags;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_ATTRIBUTE
+    {
+        public uint type;
+        public IntPtr pValue;
+        public uint ulValueLen;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_MECHANISM
+    {
+        public uint mechanism;
+        public IntPtr pParameter;
+        public uint ulParameterLen;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_RSA_PKCS_OAEP_PARAMS
+    {
+        public uint hashAlg;
+        public uint mgf;
+        public uint source;
+        public IntPtr pSourceData;
+        public uint ulSourceDataLen;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_RSA_PKCS_PSS_PARAMS
+    {
+        public uint hashAlg;
+        public uint mgf;
+        public uint sLen;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct CK_C_INITIALIZE_ARGS
+    {
+        public IntPtr CreateMutex;
+        public IntPtr DestroyMutex;
+        public IntPtr LockMutex;
+        public IntPtr UnlockMutex;
+        public uint flags;
+        public IntPtr pReserved;
+    }
+
+    /// <summary>
+    /// The NSS softokn form of the initialization arguments: LibraryParameters is passed as a
+    /// pointer to a zero-terminated ANSI string.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
+    public struct CK_C_INITIALIZE_ARGS_MOZILLA
+    {
+        public IntPtr CreateMutex;
+        public IntPtr DestroyMutex;
+        public IntPtr LockMutex;
+        public IntPtr UnlockMutex;
+        public uint flags;
+        public string LibraryParameters;
+        public IntPtr pReserved;
+    }
+
+    /// <summary>
+    /// Vendor entry points found by name beside C_GetFunctionList; a missing one stays null.
+    /// </summary>
+    public struct ExtraFunctionListStruct
+    {
+        public NC_GetPINCounter C_GetPINCounter;
+        public NC_SetAuthenticationMode C_SetAuthenticationMode;
+        public NC_SetCAN C_SetCAN;
+    }
+
+    /// <summary>
+    /// ppFunctionList receives the address of the library's own function table, which stays owned
+    /// by the library.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetFunctionList(ref IntPtr ppFunctionList);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_Finalize(IntPtr pReserved);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetInfo(IntPtr pInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetMechanismList(uint slotID,
+        IntPtr pMechanismList,
+        ref uint pulCount);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetMechanismInfo(uint slotID,
+        uint type,
+        IntPtr pInfo);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_CloseSession(uint hSession);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_CloseAllSessions(uint slotID);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_CreateObject(uint hSession,
+        IntPtr pTemplate,
+        uint ulCount,
+        ref uint phObject);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_CopyObject(uint hSession,
+        uint hObject,
+        IntPtr pTemplate,
+        uint ulCount,
+        ref uint phNewObject);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DestroyObject(uint hSession,
+        uint hObject);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetObjectSize(uint hSession,
+        uint hObject,
+        ref uint pulSize);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetAttributeValue(uint hSession,
+        uint hObject,
+        IntPtr pTemplate,
+        uint ulCount);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_FindObjectsInit(uint hSession,
+        IntPtr pTemplate,
+        uint ulCount);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_FindObjects(uint hSession,
+        IntPtr phObject,
+        uint ulMaxObjectCount,
+        ref uint pulObjectCount);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_FindObjectsFinal(uint hSession);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_EncryptInit(uint hSession,
+        IntPtr pMechanism,
+        uint hKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_Encrypt(uint hSession,
+        IntPtr pData,
+        uint ulDataLen,
+        IntPtr pEncryptedData,
+        ref uint pulEncryptedDataLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_EncryptUpdate(uint hSession,
+        IntPtr pPart,
+        uint ulPartLen,
+        IntPtr pEncryptedPart,
+        ref uint pulEncryptedPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_EncryptFinal(uint hSession,
+        IntPtr pLastEncryptedPart,
+        ref uint pulLastEncryptedPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DecryptInit(uint hSession,
+        IntPtr pMechanism,
+        uint hKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_Decrypt(uint hSession,
+        IntPtr pEncryptedData,
+        uint ulEncryptedDataLen,
+        IntPtr pData,
+        ref uint pulDataLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DecryptUpdate(uint hSession,
+        IntPtr pEncryptedPart,
+        uint ulEncryptedPartLen,
+        IntPtr pPart,
+        ref uint pulPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DecryptFinal(uint hSession,
+        IntPtr pLastPart,
+        ref uint pulLastPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DigestInit(uint hSession,
+        IntPtr pMechanism);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_Digest(uint hSession,
+        IntPtr pData,
+        uint ulDataLen,
+        IntPtr pDigest,
+        ref uint pulDigestLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DigestUpdate(uint hSession,
+        IntPtr pPart,
+        uint ulPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DigestKey(uint hSession,
+        uint hKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DigestFinal(uint hSession,
+        IntPtr pDigest,
+        ref uint pulDigestLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DigestEncryptUpdate(uint hSession,
+        IntPtr pPart,
+        uint ulPartLen,
+        IntPtr pEncryptedPart,
+        ref uint pulEncryptedPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DecryptDigestUpdate(uint hSession,
+        IntPtr pEncryptedPart,
+        uint ulEncryptedPartLen,
+        IntPtr pPart,
+        ref uint pulPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DecryptVerifyUpdate(uint hSession,
+        IntPtr pEncryptedPart,
+        uint ulEncryptedPartLen,
+        IntPtr pPart,
+        ref uint pulPartLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GenerateKey(uint hSession,
+        IntPtr pMechanism,
+        IntPtr pTemplate,
+        uint ulCount,
+        ref uint phKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GenerateKeyPair(uint hSession,
+        IntPtr pMechanism,
+        IntPtr pPublicKeyTemplate,
+        uint ulPublicKeyAttributeCount,
+        IntPtr pPrivateKeyTemplate,
+        uint ulPrivateKeyAttributeCount,
+        ref uint phPublicKey,
+        ref uint phPrivateKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_DeriveKey(uint hSession,
+        IntPtr pMechanism,
+        uint hBaseKey,
+        IntPtr pTemplate,
+        uint ulAttributeCount,
+        ref uint phKey);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GenerateRandom(uint hSession,
+        IntPtr pRandomData,
+        uint ulRandomLen);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_GetFunctionStatus(uint hSession);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate uint NC_CancelFunction(uint hSession);
 }
