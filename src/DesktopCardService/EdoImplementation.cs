@@ -82,14 +82,14 @@ namespace DesktopCardService
            error = e.p.LoadPKCS11(pkcsPath32 + System.IO.Path.DirectorySeparatorChar + pkcsName32);
 
         // Nothing has been loaded on this failure path, so there is nothing to unload.
-        if (error != Constants.CKR_OK)
+        if (error != Pkcs11Const.CKR_OK)
           return null;
 
         //initialize pkcs
         error = e.p.W_Initialize(0);
         // The library is loaded but not initialized here, so it is unloaded before returning null.
         // The finalizer would otherwise keep it loaded until collection.
-        if (error != Constants.CKR_OK)
+        if (error != Pkcs11Const.CKR_OK)
         {
           e.p.UnloadPKCS11();
           return null;
@@ -123,10 +123,10 @@ namespace DesktopCardService
         if (prefix != null)
           t += prefix + ":";
 
-        if (error != Constants.CKR_OK)
+        if (error != Pkcs11Const.CKR_OK)
           t += error.ToString("X") + "H ";
 
-        if (ses != 0 && error == Constants.CKR_FUNCTION_FAILED && p.W_GetSessionInfo(ses, ref si) == Constants.CKR_OK)
+        if (ses != 0 && error == Pkcs11Const.CKR_FUNCTION_FAILED && p.W_GetSessionInfo(ses, ref si) == Pkcs11Const.CKR_OK)
           t += "devError=" + si.ulDeviceError.ToString("X") + "H ";
 
         if (suffix != null)
@@ -175,7 +175,7 @@ namespace DesktopCardService
         bool pres_label=false;
 
         error = p.W_GetSlotList(true, out slots);
-        if (error != Constants.CKR_OK)
+        if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("getSession.GetSlotList", 0, error, null);
           return ERROR_PKCS;
@@ -184,7 +184,7 @@ namespace DesktopCardService
         for (int i = 0; i < slots.Length; i++)
         {
           error = p.W_GetTokenInfo(slots[i], ref ti);
-          if (error != Constants.CKR_OK)
+          if (error != Pkcs11Const.CKR_OK)
           {
             LogPkcsError("getSession.GetTokenInfo(" + (i+1).ToString() + ")", 0, error, null);
             // A token that cannot be read is skipped, so it can later show up as "not found"
@@ -227,8 +227,8 @@ namespace DesktopCardService
         }
           
          
-        error = p.W_OpenSession(tokenIx, Constants.CKF_SERIAL_SESSION, ref ses);
-        if (error != Constants.CKR_OK)
+        error = p.W_OpenSession(tokenIx, Pkcs11Const.CKF_SERIAL_SESSION, ref ses);
+        if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("getSession.OpenSession", 0, error, null);
           return ERROR_PKCS;
@@ -260,8 +260,8 @@ namespace DesktopCardService
         // reports ERROR_PKCS.
         i = ERROR_PKCS;
 
-        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Constants.CKA_CLASS, (object)Constants.CKO_DATA) }, out objList);
-        if (error != Constants.CKR_OK)
+        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, (object)Pkcs11Const.CKO_DATA) }, out objList);
+        if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("GetCitizenData.FindObjects", 0, error, null);
         }
@@ -273,8 +273,8 @@ namespace DesktopCardService
           {
             WK_ATTRIBUTE[] objAttr;
 
-            error = p.W_GetAttributeValue(ses, objId, new uint[] { Constants.CKA_LABEL, Constants.CKA_VALUE }, out objAttr);
-            if (error != Constants.CKR_OK)
+            error = p.W_GetAttributeValue(ses, objId, new uint[] { Pkcs11Const.CKA_LABEL, Pkcs11Const.CKA_VALUE }, out objAttr);
+            if (error != Pkcs11Const.CKR_OK)
             {
               LogPkcsError("GetCitizenData.GetAttributeValue", 0, error, null);
               goto ret;
@@ -341,8 +341,8 @@ namespace DesktopCardService
 
         i = ERROR_PKCS;
 
-        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Constants.CKA_CLASS, (object)Constants.CKO_CERTIFICATE) }, out objList);
-        if (error != Constants.CKR_OK)
+        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, (object)Pkcs11Const.CKO_CERTIFICATE) }, out objList);
+        if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("GetCertificate.FindObjects", ses, error, null);
         }
@@ -355,8 +355,8 @@ namespace DesktopCardService
           WK_ATTRIBUTE[] objAttr;
 
           // Only objList[0] is read. Any further certificates on the token are ignored.
-          error = p.W_GetAttributeValue(ses, objList[0], new uint[] { Constants.CKA_VALUE }, out objAttr);
-          if (error != Constants.CKR_OK)
+          error = p.W_GetAttributeValue(ses, objList[0], new uint[] { Pkcs11Const.CKA_VALUE }, out objAttr);
+          if (error != Pkcs11Const.CKR_OK)
           {
             LogPkcsError("GetCertificate.GetAttributeValue(value)", ses, error, null);
           }
@@ -384,7 +384,7 @@ namespace DesktopCardService
                   // The session is mapped back to its slot to read the token flags and PIN lengths
                   // for the same token.
                   error = p.W_GetSessionInfo(ses, ref si);
-                  if (error != Constants.CKR_OK)
+                  if (error != Pkcs11Const.CKR_OK)
                   {
                     LogPkcsError("GetCertificate.GetSessionInfo", ses, error, null);
                   }
@@ -392,7 +392,7 @@ namespace DesktopCardService
                   {
                     WK_TOKEN_INFO ti = new WK_TOKEN_INFO();
                     error = p.W_GetTokenInfo(si.slotID, ref ti);
-                    if (error != Constants.CKR_OK)
+                    if (error != Pkcs11Const.CKR_OK)
                     {
                       LogPkcsError("GetCertificate.GetTokenInfo", ses, error, null);
                     }
@@ -417,18 +417,18 @@ namespace DesktopCardService
 
                         cert.maxPinLen = ti.ulMaxPinLen;
                         cert.minPinLen = ti.ulMinPinLen;
-                        if ((ti.flags & Constants.CKF_LOGIN_REQUIRED) == Constants.CKF_LOGIN_REQUIRED)
+                        if ((ti.flags & Pkcs11Const.CKF_LOGIN_REQUIRED) == Pkcs11Const.CKF_LOGIN_REQUIRED)
                           cert.pinRequired = true;
                         else
                           cert.pinRequired = false;
-                        if ((ti.flags & Constants.CKF_USER_PIN_LOCKED) == Constants.CKF_USER_PIN_LOCKED)
+                        if ((ti.flags & Pkcs11Const.CKF_USER_PIN_LOCKED) == Pkcs11Const.CKF_USER_PIN_LOCKED)
                           cert.pinLocked = true;
                         else
                           cert.pinLocked = false;
                       }
                       catch (Exception e)
                       {
-                        LogPkcsError("GetCertificate.X509Certificate2", 0, Constants.CKR_OK, e.Message);
+                        LogPkcsError("GetCertificate.X509Certificate2", 0, Pkcs11Const.CKR_OK, e.Message);
                         goto ret;
                       }//catch
 

@@ -214,12 +214,12 @@ namespace DesktopCardService
 			{
 				case EdoImplementation.ERROR_OK: return STATUS_OK;
 				case EdoImplementation.ERROR_PKCS: return STATUS_PKCS_ERROR;
-				case EdoImplementation.ERROR_CARD_NOT_FOUND: return STATUS_EID_NOT_FOUND;
+				case EdoImplementation.ERROR_EDO_NOT_FOUND: return STATUS_EID_NOT_FOUND;
 				case EdoImplementation.ERROR_PIN_LOCKED: return STATUS_PIN_LOCKED;
-				case EdoImplementation.ERROR_PIN_LEN_INVALID: return STATUS_PIN_LENGTH_INVALID;
+				case EdoImplementation.ERROR_PIN_LEN: return STATUS_PIN_LENGTH_INVALID;
 				case EdoImplementation.ERROR_PIN_INCORRECT: return STATUS_PIN_INCORRECT;
-				case EdoImplementation.ERROR_OTHER: return STATUS_INTERNAL_ERROR;
-				case EdoImplementation.ERROR_CERT_NOT_FOUND: return STATUS_CERTIFICATE_NOT_FOUND;
+				case EdoImplementation.ERROR_INTERNAL: return STATUS_INTERNAL_ERROR;
+				case EdoImplementation.ERROR_CERTIFICATE_NOT_FOUND: return STATUS_CERTIFICATE_NOT_FOUND;
 				default: return STATUS_INTERNAL_ERROR;
 			}
 		}

@@ -82,37 +82,37 @@ namespace DesktopCardService
 			pbLogo.Image = Properties.Resources.css_logo;
 
 			//teksty
-			this.Text = Lang.GetText(Lang.WGN_MAIN_TITLE);
+			this.Text = Lang.GetText(Lang.AppNameUser);
 
-			lTitle.Text = Lang.GetText(Lang.WGN_TITLE);
-			gbCardsData.Text = Lang.GetText(Lang.WGN_GBCDATA);
-			llReaderName.Text = Lang.GetText(Lang.WGN_READER_NAME);
+			lTitle.Text = Lang.GetText(Lang.GeneTitle);
+			gbCardsData.Text = Lang.GetText(Lang.GeneCardsData);
+			llReaderName.Text = Lang.GetText(Lang.GeneReaderName);
 			lReaderName.Text = rName;
-			llCardSN.Text = Lang.GetText(Lang.WGN_CARD_SN);
+			llCardSN.Text = Lang.GetText(Lang.GeneCardSN);
 			lCardSN.Text = cNr;
-			gbKeyData.Text = Lang.GetText(Lang.WGN_GBKDATA);
-			llKeyAlg.Text = Lang.GetText(Lang.WGN_ALG);
+			gbKeyData.Text = Lang.GetText(Lang.GeneKeyData);
+			llKeyAlg.Text = Lang.GetText(Lang.GeneKeyAlg);
 			lKeyAlg.Text = getAlgText(kAlg);
-			llKeyParam.Text = Lang.GetText(Lang.WGN_PARAM);
+			llKeyParam.Text = Lang.GetText(Lang.GeneKeyParam);
 			lKeyParam.Text = getAlgParam(kAlg, kLen);
-			lPINWarning.Text = Lang.GetText(Lang.WGN_PIN_WARNING);
-			if ((cFlags & Api.ESIGN_CARDFLAG_INIT) != 0)
+			lPINWarning.Text = Lang.GetText(Lang.GenePINWarning);
+			if ((cFlags & PKCS11Wrapper.Pkcs11Const.CKF_USER_PIN_FINAL_TRY) != 0)
 				lPINWarning.Show();
-			lPIN.Text = Lang.GetText(Lang.WGN_PIN);
+			lPIN.Text = Lang.GetText(Lang.GenePINEnter);
 			lPINlen.Text = Lang.GetPINLen(pMin, pMax);
-			lCardWarning.Text = Lang.GetText(Lang.WGN_CARD_WARNING);
+			lCardWarning.Text = Lang.GetText(Lang.GeneCardWarning);
 
-			bOk.Text = Lang.GetText(Lang.BTN_OK);
-			bCancel.Text = Lang.GetText(Lang.BTN_CANCEL);
+			bOk.Text = Lang.GetText(Lang.BOk);
+			bCancel.Text = Lang.GetText(Lang.BCancel);
 
 			// The texts are filled in before this modal box, so the form behind it is already
 			// complete. The change-PIN hint is added only for cards with the init flag.
 			if (showBadPinMB)
 			{
-				string txt = Lang.GetText(Lang.WGN_BAD_PIN);
-				if ((cFlags & Api.ESIGN_CARDFLAG_INIT) != 0)
-					txt += "\n\n" + Lang.GetText(Lang.WGN_CHANGE_PIN);
-				MessageBox.Show(txt, Lang.GetText(Lang.WGN_MAIN_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				string txt = Lang.GetText(Lang.GenePinIncorrect);
+				if ((cFlags & PKCS11Wrapper.Pkcs11Const.CKF_USER_PIN_FINAL_TRY) != 0)
+					txt += "\n\n" + Lang.GetText(Lang.GenePinLastTry);
+				MessageBox.Show(txt, Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Warning);
 			}
 
 			tPin.Focus();
@@ -131,7 +131,7 @@ namespace DesktopCardService
 			// length the form stays open.
 			if (tPin.Text.Length < pMin || tPin.Text.Length > pMax)
 			{
-				MessageBox.Show(Lang.GetText(Lang.WGN_ERROR_PIN_LEN), Lang.GetText(Lang.WGN_MAIN_TITLE), MessageBoxButtons.OK, MessageBoxIcon.Warning);
+				MessageBox.Show(Lang.GetText(Lang.GenePINLen), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				tPin.Focus();
 				return;
 			}

@@ -249,7 +249,7 @@ namespace DesktopCardService
                 xLog += error.ToString("X") + "H ";
             // The device error code is fetched only for CKR_FUNCTION_FAILED on an open session.
             // Other callers pass 0 for ses.
-            if ((ses != 0) && (error == WK_ERROR.CKR_FUNCTION_FAILED) && (p.W_GetSessionInfo(ses, ref ses_info) == 0))
+            if ((ses != 0) && (error == Pkcs11Const.CKR_FUNCTION_FAILED) && (p.W_GetSessionInfo(ses, ref ses_info) == 0))
             {
                 xLog += "devError=" + ses_info.ulDeviceError.ToString("X") + "H ";
             }
@@ -307,10 +307,10 @@ namespace DesktopCardService
                         cInfo.pinLocked = false;
                         // The PIN-locked flag is considered only for initialised tokens. On an
                         // uninitialised card, pinLocked stays false.
-                        if ((tokenInfo.flags & WK_SLOT_FLAG.CKF_TOKEN_INITIALIZED) != 0)
+                        if ((tokenInfo.flags & Pkcs11Const.CKF_TOKEN_INITIALIZED) != 0)
                         {
                             cInfo.cardInitialized = true;
-                            if ((tokenInfo.flags & WK_SLOT_FLAG.CKF_USER_PIN_LOCKED) != 0)
+                            if ((tokenInfo.flags & Pkcs11Const.CKF_USER_PIN_LOCKED) != 0)
                             {
                                 cInfo.pinLocked = true;
                             }
@@ -327,18 +327,18 @@ namespace DesktopCardService
                         {
                             for (int j = 0; j < mechList.Length; j++)
                             {
-                                if ((mechList[j] == WK_MECHANISM.CKM_RSA_PKCS_KEY_PAIR_GEN) || (mechList[j] == WK_MECHANISM.CKM_ECDSA_KEY_PAIR_GEN))
+                                if ((mechList[j] == Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN) || (mechList[j] == Pkcs11Const.CKM_EC_KEY_PAIR_GEN))
                                 {
                                     rv = p.W_GetMechanismInfo(slotList[i], mechList[j], ref mechInfo);
                                     if (rv == 0)
                                     {
                                         switch (mechList[j])
                                         {
-                                            case WK_MECHANISM.CKM_RSA_PKCS_KEY_PAIR_GEN:
+                                            case Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN:
                                                 cInfo.minRSALen = mechInfo.ulMinKeySize;
                                                 cInfo.maxRSALen = mechInfo.ulMaxKeySize;
                                                 break;
-                                            case WK_MECHANISM.CKM_ECDSA_KEY_PAIR_GEN:
+                                            case Pkcs11Const.CKM_EC_KEY_PAIR_GEN:
                                                 cInfo.minECLen = mechInfo.ulMinKeySize;
                                                 cInfo.maxECLen = mechInfo.ulMaxKeySize;
                                                 break;
@@ -397,7 +397,7 @@ namespace DesktopCardService
                 return ERROR_USER_CANCELLED;
             }
 
-            rv = cInfo.p.W_OpenSession(cInfo.slotID, WK_SESSION_FLAG.CKF_SERIAL_SESSION | WK_SESSION_FLAG.CKF_RW_SESSION, ref hSes);
+            rv = cInfo.p.W_OpenSession(cInfo.slotID, Pkcs11Const.CKF_SERIAL_SESSION | Pkcs11Const.CKF_RW_SESSION, ref hSes);
             if (rv != 0)
             {
                 LogPkcsError(cInfo.p, "OpenSession.OpenSession", 0, rv, null);
@@ -405,7 +405,7 @@ namespace DesktopCardService
             }
             // On login failure the session is closed and hSes is reset, so callers only ever see
             // NO_SESSION or a logged-in session.
-            rv = cInfo.p.W_Login(hSes, WK_USER_TYPE.CKU_USER, pin);
+            rv = cInfo.p.W_Login(hSes, Pkcs11Const.CKU_USER, pin);
             if (rv != 0)
             {
                 LogPkcsError(cInfo.p, "OpenSession.Login", 0, rv, null);
@@ -424,7 +424,7 @@ namespace DesktopCardService
                         return ERROR_PKCS;
                     }
                     cInfo.flags = tokenInfo.flags;
-                    if ((tokenInfo.flags & WK_SLOT_FLAG.CKF_USER_PIN_LOCKED) != 0)
+                    if ((tokenInfo.flags & Pkcs11Const.CKF_USER_PIN_LOCKED) != 0)
                     {
                         cInfo.pinLocked = true;
                     }
@@ -447,7 +447,7 @@ namespace DesktopCardService
             WK_MECHANISM mech = new WK_MECHANISM();
             List<WK_ATTRIBUTE> pubTpl = new List<WK_ATTRIBUTE>();
             List<WK_ATTRIBUTE> privTpl = new List<WK_ATTRIBUTE>();
-            UInt32 hPubKey = WK_INVALID_HANDLE.CK_INVALID_HANDLE, hPrivKey = WK_INVALID_HANDLE.CK_INVALID_HANDLE;
+            UInt32 hPubKey = Pkcs11Const.CK_INVALID_HANDLE, hPrivKey = Pkcs11Const.CK_INVALID_HANDLE;
             UInt32[] attTyp;
             byte[] pubKey = null, keyId = null;
 
@@ -462,32 +462,32 @@ namespace DesktopCardService
 
             UInt32 pubClass = CLASS_PUBLIC_KEY;
             UInt32 privClass = CLASS_PRIVATE_KEY;
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_CLASS, pubClass));
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_MODIFIABLE, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_ENCRYPT, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_VERIFY, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_ID, keyId));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, pubClass));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ENCRYPT, CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_VERIFY, CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyId));
 
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_CLASS, privClass));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_PRIVATE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_MODIFIABLE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_SENSITIVE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_DECRYPT, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_SIGN, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_ID, keyId));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, privClass));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_DECRYPT, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SIGN, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyId));
 
             if (keyAlg == ALG_RSA)
             {
-                mech.mechanism = WK_MECHANISM.CKM_RSA_PKCS_KEY_PAIR_GEN;
-                pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_MODULUS_BITS, (UInt32)keyLen));
-                pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_PUBLIC_EXPONENT, RSA_F4Exponent));
+                mech.mechanism = Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN;
+                pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS_BITS, (UInt32)keyLen));
+                pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_PUBLIC_EXPONENT, RSA_F4Exponent));
             }
             else if (keyAlg == ALG_EC)
             {
-                mech.mechanism = WK_MECHANISM.CKM_ECDSA_KEY_PAIR_GEN;
-                pubTpl.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_EC_PARAMS, getECOidByKeyLen(keyLen)));
+                mech.mechanism = Pkcs11Const.CKM_EC_KEY_PAIR_GEN;
+                pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_PARAMS, getECOidByKeyLen(keyLen)));
             }
             else
             {
@@ -503,11 +503,11 @@ namespace DesktopCardService
             attTyp = new UInt32[1];
             if (keyAlg == ALG_RSA)
             {
-                attTyp[0] = WK_ATTRIBUTE_TYPE.CKA_MODULUS;
+                attTyp[0] = Pkcs11Const.CKA_MODULUS;
             }
             else if (keyAlg == ALG_EC)
             {
-                attTyp[0] = WK_ATTRIBUTE_TYPE.CKA_EC_POINT;
+                attTyp[0] = Pkcs11Const.CKA_EC_POINT;
             }
 
             WK_ATTRIBUTE[] attrs;
@@ -556,7 +556,7 @@ namespace DesktopCardService
             }
             // The same hashed ID goes on both keys. StoreCert later finds the private key by the
             // public key's CKA_ID, and the new certificate object is given that ID too.
-            attrs = new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_ID, keyId) };
+            attrs = new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyId) };
             rv = cInfo.p.W_SetAttributeValue(hSes, hPubKey, attrs);
             if (rv != 0)
             {
@@ -587,14 +587,14 @@ namespace DesktopCardService
             byte[] reqSign = null;
             if (keyAlg == ALG_RSA)
             {
-                mech.mechanism = WK_MECHANISM.CKM_RSA_PKCS;
+                mech.mechanism = Pkcs11Const.CKM_RSA_PKCS;
                 // CKM_RSA_PKCS signs raw input, so the SHA-256 hash must be wrapped in a
                 // DigestInfo first. CKM_ECDSA below signs the bare hash.
                 reqInfoDigest = PKCS1Utils.createDigestInfo(X509Utils.oidSha256, reqInfoDigest).Encode();
             }
             else if (keyAlg == ALG_EC)
             {
-                mech.mechanism = WK_MECHANISM.CKM_ECDSA;
+                mech.mechanism = Pkcs11Const.CKM_ECDSA;
             }
             rv = cInfo.p.W_Sign(hSes, mech, hPrivKey, reqInfoDigest, out reqSign);
             if (rv != 0)
@@ -620,17 +620,17 @@ namespace DesktopCardService
         exit:
             if (retVal != 0)
             {//DESTROY KEYS
-                if (hPubKey != WK_INVALID_HANDLE.CK_INVALID_HANDLE)
+                if (hPubKey != Pkcs11Const.CK_INVALID_HANDLE)
                 {
                     cInfo.p.W_DestroyObject(hSes, hPubKey);
                 }
-                if (hPrivKey != WK_INVALID_HANDLE.CK_INVALID_HANDLE)
+                if (hPrivKey != Pkcs11Const.CK_INVALID_HANDLE)
                 {
                     cInfo.p.W_DestroyObject(hSes, hPrivKey);
                 }
                 // Only a PKCS#11 failure is remapped. ERROR_INTERNAL returns earlier, before any
                 // key exists.
-                if ((retVal == ERROR_PKCS) && (rv == WK_ERROR.CKR_DEVICE_MEMORY))
+                if ((retVal == ERROR_PKCS) && (rv == Pkcs11Const.CKR_DEVICE_MEMORY))
                 {
                     retVal = ERROR_DEVICE_MEMORY;
                 }
@@ -932,26 +932,26 @@ namespace DesktopCardService
             UInt32[] objs;
             List<WK_ATTRIBUTE> attrs = new List<WK_ATTRIBUTE>();
 
-            attrs.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE));
-            attrs.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_CLASS, CLASS_PUBLIC_KEY));
+            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
+            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, CLASS_PUBLIC_KEY));
             switch (keyAlg)
             {
                 case ALG_RSA:
-                    attrs.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_MODULUS, (byte[])keyValue));
+                    attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS, (byte[])keyValue));
                     break;
                 case ALG_EC:
-                    attrs.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_EC_PARAMS, getECOidByKeyLen(keyLen)));
+                    attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_PARAMS, getECOidByKeyLen(keyLen)));
                     // The certificate carries the bare point, but the token stores CKA_EC_POINT
                     // wrapped in an OCTET STRING (tag 0x04). The point is wrapped the same way
                     // here so the byte-exact search can match.
-                    attrs.Add(new WK_ATTRIBUTE(WK_ATTRIBUTE_TYPE.CKA_EC_POINT, (new Asn1TLV(0x04, keyValue)).Encode()));
+                    attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_POINT, (new Asn1TLV(0x04, keyValue)).Encode()));
                     break;
                 default:
                     return ERROR_INTERNAL;
             }
 
             rv = cInfo.p.W_FindObjects(ses, attrs.ToArray(), out objs);
-            if (rv != WK_ERROR.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "GetPubKeyHandle.FindObjects", ses, rv, null);
                 return ERROR_PKCS;
@@ -975,7 +975,7 @@ namespace DesktopCardService
             UInt32 rv32;
             WK_TOKEN_INFO tokenInfo = new WK_TOKEN_INFO();
             UInt32 hSes = NO_SESSION;
-            UInt32 hPubKey = WK_INVALID_HANDLE.CK_INVALID_HANDLE;
+            UInt32 hPubKey = Pkcs11Const.CK_INVALID_HANDLE;
 
             UInt32[] objs;
             int newCertKeyAlg = 0, newCertKeyLen = 0;
@@ -999,7 +999,7 @@ namespace DesktopCardService
                 return ERROR_USER_CANCELLED;
             }
 
-            rv32 = cInfo.p.W_OpenSession(cInfo.slotID, WK_SESSION_FLAG.CKF_SERIAL_SESSION, ref hSes);
+            rv32 = cInfo.p.W_OpenSession(cInfo.slotID, Pkcs11Const.CKF_SERIAL_SESSION, ref hSes);
             if (rv32 != 0)
             {
                 LogPkcsError(cInfo.p, "CheckCert.OpenSession", 0, rv32, null);
@@ -1007,11 +1007,11 @@ namespace DesktopCardService
             }
             rv32 = cInfo.p.W_FindObjects(hSes,
                 new WK_ATTRIBUTE[] { 
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE ), 
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_CLASS, CLASS_CERTIFICATE )
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ), 
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_CERTIFICATE )
                 },
                 out objs);
-            if (rv32 != WK_ERROR.CKR_OK)
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "CheckCert.FindObjects(cert)", hSes, rv32, null);
                 rv = ERROR_PKCS;
@@ -1023,8 +1023,8 @@ namespace DesktopCardService
             {   
                 WK_ATTRIBUTE[] attrs = null;
 
-                rv32 = cInfo.p.W_GetAttributeValue(hSes, o, new UInt32[] { WK_ATTRIBUTE_TYPE.CKA_VALUE }, out attrs);
-                if ( rv32 != WK_ERROR.CKR_OK)
+                rv32 = cInfo.p.W_GetAttributeValue(hSes, o, new UInt32[] { Pkcs11Const.CKA_VALUE }, out attrs);
+                if ( rv32 != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError(cInfo.p, "CheckCert.GetAttributeValue", hSes, rv32, null);
                     continue;
@@ -1080,7 +1080,7 @@ namespace DesktopCardService
         {
             int rv = ERROR_PKCS;
             UInt32 rv32;
-            UInt32 hPubKey = WK_INVALID_HANDLE.CK_INVALID_HANDLE, hPrivKey = WK_INVALID_HANDLE.CK_INVALID_HANDLE, hCert = WK_INVALID_HANDLE.CK_INVALID_HANDLE;
+            UInt32 hPubKey = Pkcs11Const.CK_INVALID_HANDLE, hPrivKey = Pkcs11Const.CK_INVALID_HANDLE, hCert = Pkcs11Const.CK_INVALID_HANDLE;
             UInt32[] objs;
             WK_ATTRIBUTE[] attrs;
 
@@ -1124,8 +1124,8 @@ namespace DesktopCardService
             }
 
             rv = ERROR_PKCS;
-            rv32 = cInfo.p.W_GetAttributeValue(hSes, hPubKey, new UInt32[] { WK_ATTRIBUTE_TYPE.CKA_ID }, out attrs);
-            if (rv32 != WK_ERROR.CKR_OK)
+            rv32 = cInfo.p.W_GetAttributeValue(hSes, hPubKey, new UInt32[] { Pkcs11Const.CKA_ID }, out attrs);
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "StoreCert.GetAttributeValue(pub id)", hSes, rv32, null);
                 goto exit;
@@ -1142,12 +1142,12 @@ namespace DesktopCardService
 
             rv32 = cInfo.p.W_FindObjects(hSes,
                 new WK_ATTRIBUTE[] { 
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE ), 
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_CLASS, CLASS_PRIVATE_KEY ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_ID, pubId )
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ), 
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_PRIVATE_KEY ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_ID, pubId )
                 },
                 out objs);
-            if (rv32 != WK_ERROR.CKR_OK)
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "StoreCert.FindObjects(priv)", hSes, rv32, null);
                 goto exit;
@@ -1162,17 +1162,17 @@ namespace DesktopCardService
             // Label and subject are written to both keys before the certificate object is created.
             // If creation fails, the keys keep these new values.
             attrs = new WK_ATTRIBUTE[] { 
-                new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_LABEL, label ),
-                new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_SUBJECT, certSubject )
+                new WK_ATTRIBUTE( Pkcs11Const.CKA_LABEL, label ),
+                new WK_ATTRIBUTE( Pkcs11Const.CKA_SUBJECT, certSubject )
             };
             rv32 = cInfo.p.W_SetAttributeValue(hSes, hPubKey, attrs );
-            if (rv32 != WK_ERROR.CKR_OK)
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "StoreCert.SetAttributeValue(pubKey)", hSes, rv32, null);
                 goto exit;
             }
             rv32 = cInfo.p.W_SetAttributeValue(hSes, hPrivKey, attrs);
-            if (rv32 != WK_ERROR.CKR_OK)
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "StoreCert.SetAttributeValue(privKey)", hSes, rv32, null);
                 goto exit;
@@ -1180,19 +1180,19 @@ namespace DesktopCardService
             rv32 = cInfo.p.W_CreateObject( hSes,
                 new WK_ATTRIBUTE[] 
                 { 
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_TOKEN, CK_TRUE ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_CLASS, CLASS_CERTIFICATE ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_CERTIFICATE_TYPE, CERT_TYPE_X509 ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_ID, pubId ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_MODIFIABLE, CK_TRUE ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_LABEL, label ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_SUBJECT, certSubject ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_ISSUER, certIssuer ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_SERIAL_NUMBER, certSerial ),
-                    new WK_ATTRIBUTE( WK_ATTRIBUTE_TYPE.CKA_VALUE, cert )
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_CERTIFICATE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CERTIFICATE_TYPE, CERT_TYPE_X509 ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_ID, pubId ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_MODIFIABLE, CK_TRUE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_LABEL, label ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_SUBJECT, certSubject ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_ISSUER, certIssuer ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_SERIAL_NUMBER, certSerial ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_VALUE, cert )
                 },
                 ref hCert);
-            if (rv32 != WK_ERROR.CKR_OK)
+            if (rv32 != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError(cInfo.p, "StoreCert.CreateObject", hSes, rv32, null);
                 goto exit;
@@ -1201,7 +1201,7 @@ namespace DesktopCardService
             rv = ERROR_OK;
 
         exit:
-            if ((rv == ERROR_PKCS) && (rv32 == WK_ERROR.CKR_DEVICE_MEMORY))
+            if ((rv == ERROR_PKCS) && (rv32 == Pkcs11Const.CKR_DEVICE_MEMORY))
             {
                 rv = ERROR_DEVICE_MEMORY;
             }
