@@ -9,7 +9,7 @@ using C = PKCS11Wrapper.Pkcs11Const;
 // PKCS11Wrapper przez moduł zastępczy, ładowany pod nazwami, pod którymi ładuje go program.
 public class Pkcs11Tests
 {
-    const string Minevel = "Minevel S.A./cryptoMinevel 3.5";
+    const string Minevel = "Minevel S.A./cryptoMinevel3.5";
     static readonly byte[] P256 = { 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07 };
 
     static object Attr(Pkcs11Wrapper p, uint ses, uint obj, uint type)
@@ -30,7 +30,7 @@ public class Pkcs11Tests
         WK_TOKEN_INFO ti = new WK_TOKEN_INFO();
         Assert.Equal(C.CKR_OK, p.W_GetTokenInfo(Cards.Slot(p, Minevel), ref ti));
         Assert.Equal("Minevel S.A.", ti.manufacturerID);
-        Assert.StartsWith("cryptoMinevel 3.", ti.model);
+        Assert.Equal("cryptoMinevel3.5", ti.model);
         Assert.Equal(16, ti.serialNumber.Length);
         Assert.NotEqual(0u, ti.flags & C.CKF_TOKEN_INITIALIZED);
         Assert.Equal(C.CKR_OK, edo.W_GetTokenInfo(Cards.Slot(edo, "e-ID presence"), ref ti));

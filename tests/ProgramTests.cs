@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -130,18 +131,29 @@ public class ProgramTests
         return Encoding.UTF8.GetString(buf, 0, n);
     }
 
+    // Zadanie jako proces; przy starcie usuwane są logi starsze niż DeleteLogsDays, w logu zadania sekrety są ukryte.
     [Fact]
-    public void SignerLocalTaskAnswersOverItsSocket()
+    public void SignerLocalTaskAnswersOverItsSocketAndLogs()
     {
         string home = Path.Combine(Path.GetTempPath(), "home" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(home);
+        string logs = Path.Combine(home, "MinevelServiceLog"), conf = Path.Combine(home, ".config", "MinevelService");
+        Directory.CreateDirectory(logs);
+        Directory.CreateDirectory(conf);
+        File.WriteAllText(Path.Combine(conf, "config.txt"), "DeleteLogsDays=3\n");
+        string old = DateTime.Today.AddDays(-4).ToString("yyyy_MM_dd"), kept = DateTime.Today.AddDays(-3).ToString("yyyy_MM_dd");
+        File.WriteAllText(Path.Combine(logs, "CSS_" + old + "_a_log.txt"), "");
+        File.WriteAllText(Path.Combine(logs, "CSS_" + kept + "_b_log.txt"), "");
         int port = FreePort();
         Process p = Start("signer_local t1 " + port, home);
         Socket s = Connect(port);
-        Assert.StartsWith("{\"status\":\"ok\"", Ask(s, "{\"command\":\"get_certificate_list\",\"certificate_filter\":\"all\"}"));
+        Assert.StartsWith("{\"status\":\"ok\"", Ask(s, "{\"command\":\"get_certificate_list\",\"certificate_filter\":\"all\",\"key\":\"Tajny-Klucz-1\"}"));
         Assert.Contains("invalid_command", Ask(s, "{\"command\":\"nothing\"}"));
         s.Close();
         Assert.True(p.WaitForExit(20000));
-        Assert.Single(Directory.GetFiles(Path.Combine(home, "MinevelServiceLog"), "CSS_*_t1_log.txt"));
+        Assert.False(File.Exists(Path.Combine(logs, "CSS_" + old + "_a_log.txt")));
+        Assert.True(File.Exists(Path.Combine(logs, "CSS_" + kept + "_b_log.txt")));
+        string log = File.ReadAllText(Directory.GetFiles(logs, "CSS_*_t1_log.txt").Single());
+        Assert.Contains("\"key\":\"***\"", log);
+        Assert.DoesNotContain("Tajny-Klucz-1", log);
     }
 }

@@ -39,6 +39,7 @@ namespace DesktopCardService {
             bConfigSave.Text = Lang.GetText(30);
 
 
+            tc.SelectedTab = tpConfig; // wybór przed usunięciem pozostałych zakładek pokazuje ją i wczytuje ustawienia (showConfig)
             tc.TabPages.Remove(tpAbout);
             tc.TabPages.Remove(tpLicence);
 

@@ -19,11 +19,11 @@ namespace DesktopCardService
         private const string PKCS_Manufacturer_Minevel = "Minevel";
         private const string PKCS_Manufacturer_Gardatro = "Gardatro";
 
-        private const string PKCS_Model_Minevel_Starcos30 = "cryptoMinevel 3.0";
-        private const string PKCS_Model_Minevel_Starcos32 = "cryptoMinevel 3.2";
-        private const string PKCS_Model_Minevel_Starcos35 = "cryptoMinevel 3.5";
-        private const string PKCS_Model_Minevel_IDPrime940 = "cryptoMinevel 3.6";
-        private const string PKCS_Model_Minevel_IDPrime940C = "cryptoMinevel 3.7";
+        private const string PKCS_Model_Minevel_Starcos30 = "cryptoMinevel3.0";
+        private const string PKCS_Model_Minevel_Starcos32 = "cryptoMinevel3.2";
+        private const string PKCS_Model_Minevel_Starcos35 = "cryptoMinevel3.5";
+        private const string PKCS_Model_Minevel_IDPrime940 = "cryptoMinevel3.6";
+        private const string PKCS_Model_Minevel_IDPrime940C = "cryptoMinevel3.7";
         private const string PKCS_Model_Thales_IDPrimeMD = "ID Prime MD";
 
         private const string Model_Minevel_Starcos30 = "minevel_starcos3.0";

@@ -4,8 +4,8 @@
 #   bash stubs/pkcs11-card/setup.sh [RUN_DIR]     (default: run/ in the project root)
 # Then, in RUN_DIR: SOFTHSM2_CONF=$RUN_DIR/softhsm2.conf LD_LIBRARY_PATH=$RUN_DIR/lib
 # Cards (PINs): e-ID tokens presence/authentication/authorization/qualified (PIN 123456),
-# "Minevel S.A./cryptoMinevel 3.5" (PIN 1111, SO PIN 87654321),
-# "Certum/cryptoCertum 3.5" (PIN 2222, SO PIN = PUK 12345678).
+# "Minevel S.A./cryptoMinevel3.5" (PIN 1111, SO PIN 87654321),
+# "Certum S.A./cryptoCertum 3.5" (PIN 2222, SO PIN = PUK 12345678).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 run=${1:-$here/../../run}
@@ -25,7 +25,7 @@ ln -sf "$run/lib/libcard.so" "$run/lib/cryptoCertum3PKCS.dll"
 ln -sf "$run/lib/libcard.so" "$edo/e-dowod-pkcs11-64.dll"
 
 # a fresh token store
-rm -rf "$run/tokens" "$run/ca"
+rm -rf "$run/tokens" "$run/platform"
 mkdir -p "$run/tokens" "$run/ca"
 cat > "$run/softhsm2.conf" <<EOF
 directories.tokendir = $run/tokens
@@ -38,10 +38,16 @@ export SOFTHSM2_CONF="$run/softhsm2.conf"
 token() { softhsm2-util --init-token --free --label "$1" --so-pin "$2" --pin "$3" >/dev/null; }
 p11() { pkcs11-tool --module "$softhsm" "$@" >/dev/null 2>&1; }
 
-# the test CA and the e-ID certificates
+# the test CA (kept from run to run, as the user's trust store holds it) and the e-ID certificates
 ca="$run/ca"
-openssl req -x509 -newkey rsa:2048 -nodes -keyout "$ca/ca.key" -out "$ca/ca.pem" -days 3650 \
+[ -f "$ca/ca.key" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$ca/ca.key" -out "$ca/ca.pem" -days 3650 \
   -subj "/C=PL/O=Test/CN=Test CA" -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null
+# the web platform stand-in's (stubs/platform/server.py) https certificate, trusted by Mono's store for the user
+openssl req -new -newkey rsa:2048 -nodes -keyout "$ca/localhost.key" -out "$ca/localhost.csr" -subj "/CN=localhost" 2>/dev/null
+printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' > "$ca/localhost.ext"
+openssl x509 -req -in "$ca/localhost.csr" -CA "$ca/ca.pem" -CAkey "$ca/ca.key" -set_serial "0x$(openssl rand -hex 8)" \
+  -days 365 -extfile "$ca/localhost.ext" -out "$ca/localhost.pem" 2>/dev/null
+cert-sync --user "$ca/ca.pem" >/dev/null
 for t in presence authentication authorization qualified; do
   token "e-ID $t" 87654321 123456
   openssl req -new -newkey rsa:2048 -nodes -keyout "$ca/$t.key" -out "$ca/$t.csr" \
@@ -58,6 +64,6 @@ p11 --token-label "e-ID presence" --login --pin 123456 --write-object "$ca/dg1.b
 p11 --token-label "e-ID presence" --login --pin 123456 --write-object "$ca/dg11.bin" --type data --label DG11
 
 # the Minevel and Certum cards
-token "Minevel S.A./cryptoMinevel 3.5" 87654321 1111
-token "Certum/cryptoCertum 3.5" 12345678 2222
+token "Minevel S.A./cryptoMinevel3.5" 87654321 1111
+token "Certum S.A./cryptoCertum 3.5" 12345678 2222
 echo "card stand-in ready in $run"
