@@ -7,9 +7,16 @@ using Xunit;
 using C = PKCS11Wrapper.Pkcs11Const;
 
 // PKCS11Wrapper przez moduł zastępczy, ładowany pod nazwami, pod którymi ładuje go program.
-public class Pkcs11Tests
+public class Pkcs11Tests : IDisposable
 {
     const string Minevel = "Minevel S.A./cryptoMinevel3.5";
+
+    // Sesje zalogowane w tym procesie zamykane po każdym teście (kolejne zadania logują się same).
+    public void Dispose()
+    {
+        Pkcs11Wrapper p = Cards.Load("crypto3PKCS.dll");
+        p.W_CloseAllSessions(Cards.Slot(p, Minevel));
+    }
     static readonly byte[] P256 = { 0x06, 0x08, 0x2a, 0x86, 0x48, 0xce, 0x3d, 0x03, 0x01, 0x07 };
 
     static object Attr(Pkcs11Wrapper p, uint ses, uint obj, uint type)
