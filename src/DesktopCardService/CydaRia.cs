@@ -219,7 +219,11 @@ namespace DesktopCardService
 			"old_puk",
 			"new_puk_encrypted",
 			"puk_encrypted",
-			"puk"
+			"puk",
+			"pin",
+			"old_pin",
+			"new_pin",
+			"new_puk"
 		};
 		/// <summary>
 		/// Finds each listed JSON field and replaces every occurrence of its value anywhere in the

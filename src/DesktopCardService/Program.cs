@@ -8,7 +8,7 @@ namespace DesktopCardService
 	{
 		/// <summary>
 		/// DesktopCardService.exe &lt;protokół&gt; &lt;id zadania&gt; &lt;wartość&gt;: port lokalny
-		/// (signer_local, edo_local), adres serwera WebSocket (edo) albo treść zadania (koala).
+		/// (signer_local, edo_local, sokrates_local), adres serwera WebSocket (edo) albo treść zadania (koala).
 		/// Bez argumentów otwiera okno ustawień.
 		/// </summary>
 		[STAThread]
@@ -36,6 +36,7 @@ namespace DesktopCardService
 				{
 					case SignerProtocolLocal.PROTOCOL_SIGNER_LOCAL: srv = new SignerProtocolLocal(int.Parse(args[2]), args[1], can); break;
 					case EdoProtocolLocal.PROTOCOL_EDO_LOCAL: srv = new EdoProtocolLocal(int.Parse(args[2]), args[1], can); break;
+					case SokratesProtocolLocal.PROTOCOL_SOKRATES_LOCAL: srv = new SokratesProtocolLocal(int.Parse(args[2]), args[1], can); break;
 					case EdoProtocol.PROTOCOL_EDO: srv = new EdoProtocol(args[2], args[1], can); break;
 					case NqcertmgrProtocolParam.PROTOCOL_KOALA: srv = new NqcertmgrProtocolParam(args[1], args[2], can); break;
 				}

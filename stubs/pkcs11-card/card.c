@@ -4,8 +4,9 @@
  * that PKCS11Wrapper reads (32-bit CK_ULONG, records and the function table packed to 1 byte) and
  * hands every call on to Debian's SoftHSM, which does the real work. What a card does and SoftHSM
  * doesn't is added here: the token label "Manufacturer/Model" gives the reported manufacturerID and
- * model, CKA_PUBLIC_KEY_INFO is answered (and searched) from the key's public parts, and a second
- * C_Initialize in one process is answered with CKR_OK.
+ * model, CKA_PUBLIC_KEY_INFO is answered (and searched) from the key's public parts, a second
+ * C_Initialize in one process is answered with CKR_OK, and a certificate stored without CKA_SUBJECT
+ * gets the subject read from its value.
  */
 #include <dlfcn.h>
 #include <stdint.h>
@@ -66,12 +67,11 @@ static int ulong_kind(CK_ATTRIBUTE_TYPE t)
 /* Template into SoftHSM's form; the values of CK_ULONG attributes are widened into new buffers. */
 static CK_ATTRIBUTE *in_template(W_ATTRIBUTE *w, U n)
 {
-    CK_ATTRIBUTE *a = calloc(n ? n : 1, sizeof *a);
-    U *cap = calloc(n ? n : 1, sizeof *cap);
+    CK_ATTRIBUTE *a = calloc(n + 1, sizeof *a); /* room for one attribute the module adds */
     for (U i = 0; i < n; i++) {
         a[i].type = w[i].type;
         a[i].pValue = w[i].pValue;
-        a[i].ulValueLen = cap[i] = w[i].ulValueLen;
+        a[i].ulValueLen = w[i].ulValueLen;
         if (ulong_kind(w[i].type) && w[i].pValue) {
             U c = w[i].ulValueLen / 4;
             CK_ULONG *v = calloc(c ? c : 1, sizeof *v);
@@ -157,6 +157,51 @@ static B public_key_info(CK_SESSION_HANDLE s, CK_OBJECT_HANDLE o)
         free(par.p); free(pt.p);
     }
     return r;
+}
+
+/* ---- the subject Name of a DER certificate, for certificates stored without CKA_SUBJECT ---- */
+static size_t der_head(const unsigned char *p, size_t n, size_t *len)
+{
+    if (n < 2) return 0;
+    size_t h = 2, l = p[1];
+    if (l & 0x80) {
+        size_t k = l & 0x7f;
+        if (k < 1 || k > 3 || n < 2 + k) return 0;
+        for (l = 0; h < 2 + k; h++) l = (l << 8) | p[h];
+    }
+    if (h + l > n) return 0;
+    *len = l;
+    return h;
+}
+
+static int cert_subject(const unsigned char *c, size_t n, CK_ATTRIBUTE *subject)
+{
+    size_t l, h = der_head(c, n, &l);          /* Certificate */
+    if (!h || !(h = der_head(c + h, l, &l)))    /* TBSCertificate */
+        return 0;
+    c += der_head(c, n, &n) + h;
+    n = l;
+    /* [0] version (optional), serialNumber, signature, issuer, validity, subject */
+    for (int field = 0; field < 6; field++) {
+        if (!(h = der_head(c, n, &l))) return 0;
+        if (field == 0 && c[0] != 0xA0) field++;
+        if (field == 5) {
+            subject->type = CKA_SUBJECT;
+            subject->pValue = (void *)c;
+            subject->ulValueLen = h + l;
+            return 1;
+        }
+        c += h + l;
+        n -= h + l;
+    }
+    return 0;
+}
+
+static CK_ATTRIBUTE *find_attr(CK_ATTRIBUTE *a, CK_ULONG n, CK_ATTRIBUTE_TYPE t)
+{
+    for (CK_ULONG i = 0; i < n; i++)
+        if (a[i].type == t) return &a[i];
+    return NULL;
 }
 
 /* ---- searches: the results are collected at C_FindObjectsInit and handed out from here ---- */
@@ -357,9 +402,14 @@ static CK_RV W_Logout(U s) { return h->C_Logout(s); }
 
 static CK_RV W_CreateObject(U s, W_ATTRIBUTE *t, U n, U *obj)
 {
-    CK_ATTRIBUTE *a = in_template(t, n);
+    CK_ATTRIBUTE *a = in_template(t, n), *cls = find_attr(a, n, CKA_CLASS), *val = find_attr(a, n, CKA_VALUE);
+    CK_ULONG m = n;
+    /* a card takes a certificate without CKA_SUBJECT and reads the subject from the value */
+    if (cls && cls->pValue && *(CK_ULONG *)cls->pValue == CKO_CERTIFICATE && val && val->pValue &&
+        !find_attr(a, n, CKA_SUBJECT) && cert_subject(val->pValue, val->ulValueLen, &a[n]))
+        m++;
     CK_OBJECT_HANDLE o = 0;
-    CK_RV rv = h->C_CreateObject(s, a, n, &o);
+    CK_RV rv = h->C_CreateObject(s, a, m, &o);
     free_template(a, t, n);
     *obj = (U)o;
     return rv;
@@ -397,7 +447,7 @@ static CK_RV W_GetAttributeValue(U s, U obj, W_ATTRIBUTE *w, U n)
         else if (ulong_kind(w[i].type)) {
             w[i].ulValueLen = (U)(a[i].ulValueLen / sizeof(CK_ULONG) * 4);
             if (w[i].pValue)
-                for (CK_ULONG j = 0; j < a[i].ulValueLen / sizeof(CK_ULONG); j++)
+                for (CK_ULONG j = 0; j < a[i].ulValueLen / sizeof(CK_ULONG) && j < cap[i] / 4; j++)
                     ((U *)w[i].pValue)[j] = (U)((CK_ULONG *)a[i].pValue)[j];
         } else w[i].ulValueLen = (U)a[i].ulValueLen;
         if (w[i].type == CKA_PUBLIC_KEY_INFO && (w[i].ulValueLen == 0 || w[i].ulValueLen == 0xFFFFFFFF)) {
