@@ -24,6 +24,14 @@ static class Cards
         return dir;
     }
 
+    // Pole tekstowe odpowiedzi JSON, które musi w niej być.
+    public static string Field(string json, string key)
+    {
+        string v;
+        Assert.True(DesktopCardService.JSONlib.getJsonStringValue(json, key, out v), key + " in " + json);
+        return v;
+    }
+
     public static int Sh(string file, string args)
     {
         ProcessStartInfo si = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };

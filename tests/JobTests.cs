@@ -17,12 +17,6 @@ public class JobTests
         return home;
     }
 
-    static string Field(string json, string key)
-    {
-        string v;
-        Assert.True(JSONlib.getJsonStringValue(json, key, out v), key + " in " + json);
-        return v;
-    }
 
     static int Sh(string home, string cmd)
     {
@@ -63,7 +57,7 @@ public class JobTests
         Assert.DoesNotContain("Kwalifikowany", nq);
         Assert.StartsWith("{\"status\":\"invalid_parameter\"", ProgramTests.Ask(s, "{\"command\":\"get_certificate_list\",\"certificate_filter\":\"some\"}"));
 
-        string value = Field(q, "value");
+        string value = Cards.Field(q, "value");
         X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(value));
         RSA pub = (RSA)cert.PublicKey.Key;
         foreach (var alg in new[] { Tuple.Create("SHA1", HashAlgorithmName.SHA1), Tuple.Create("SHA-256", HashAlgorithmName.SHA256), Tuple.Create("SHA-384", HashAlgorithmName.SHA384), Tuple.Create("SHA-512", HashAlgorithmName.SHA512) })
@@ -93,27 +87,27 @@ public class JobTests
         Socket s = ProgramTests.Connect(port);
 
         string data = ProgramTests.Ask(s, "{\"command\":\"get_citizen_data\"}");
-        Assert.Equal("ok", Field(data, "status"));
-        Assert.Equal("ABC123456", Field(data, "serial_number"));
-        Assert.Equal("2030-12-31", Field(data, "valid_to"));
-        Assert.Equal("M", Field(data, "sex"));
-        Assert.Equal("80010112345", Field(data, "pesel"));
-        Assert.Equal("KOWALSKI", Field(data, "surname"));
-        Assert.Equal("JAN MARIA", Field(data, "name"));
-        Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/dg1.bin"), Convert.FromBase64String(Field(data, "DG1")));
-        Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/dg11.bin"), Convert.FromBase64String(Field(data, "DG11")));
+        Assert.Equal("ok", Cards.Field(data, "status"));
+        Assert.Equal("ABC123456", Cards.Field(data, "serial_number"));
+        Assert.Equal("2030-12-31", Cards.Field(data, "valid_to"));
+        Assert.Equal("M", Cards.Field(data, "sex"));
+        Assert.Equal("80010112345", Cards.Field(data, "pesel"));
+        Assert.Equal("KOWALSKI", Cards.Field(data, "surname"));
+        Assert.Equal("JAN MARIA", Cards.Field(data, "name"));
+        Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/dg1.bin"), Convert.FromBase64String(Cards.Field(data, "DG1")));
+        Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/dg11.bin"), Convert.FromBase64String(Cards.Field(data, "DG11")));
 
         foreach (string type in new[] { "presence", "authentication", "authorization", "qualified" })
         {
             string c = ProgramTests.Ask(s, "{\"command\":\"get_certificate\",\"certificate_type\":\"" + type + "\"}");
-            Assert.Equal("ok", Field(c, "status"));
-            Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/" + type + ".der"), Convert.FromBase64String(Field(c, "value")));
-            Assert.Equal("JAN KOWALSKI " + type, Field(c, "subject"));
+            Assert.Equal("ok", Cards.Field(c, "status"));
+            Assert.Equal(File.ReadAllBytes(Cards.Run + "/ca/" + type + ".der"), Convert.FromBase64String(Cards.Field(c, "value")));
+            Assert.Equal("JAN KOWALSKI " + type, Cards.Field(c, "subject"));
         }
         Assert.Contains("has invalid value", ProgramTests.Ask(s, "{\"command\":\"get_certificate\",\"certificate_type\":\"other\"}"));
         Assert.Contains("missing", ProgramTests.Ask(s, "{\"command\":\"get_certificate\"}"));
         Assert.Equal(0, Cards.Sh("pkcs11-tool", "--module /usr/lib/softhsm/libsofthsm2.so --token-label \"e-ID authorization\" --login --pin 123456 --delete-object --type cert --label authorization"));
-        Assert.Equal("certificate_not_found", Field(ProgramTests.Ask(s, "{\"command\":\"get_certificate\",\"certificate_type\":\"authorization\"}"), "status"));
+        Assert.Equal("certificate_not_found", Cards.Field(ProgramTests.Ask(s, "{\"command\":\"get_certificate\",\"certificate_type\":\"authorization\"}"), "status"));
         s.Close();
     }
 }

@@ -8,12 +8,6 @@ using Xunit;
 
 public class KoalaTests
 {
-    static string Field(string json, string key)
-    {
-        string v;
-        Assert.True(JSONlib.getJsonStringValue(json, key, out v), key + " in " + json);
-        return v;
-    }
 
     static ServerInterface Koala(string json)
     {
@@ -28,7 +22,7 @@ public class KoalaTests
         using (Platform web = new Platform())
         {
             Platform.RunTask(Koala("{\"command\":\"hello\",\"sendResultTo\":\"" + web.Url("/result/hello") + "\"}"));
-            Assert.Equal("ok", Field(Platform.Recorded("hello").Last(), "status"));
+            Assert.Equal("ok", Cards.Field(Platform.Recorded("hello").Last(), "status"));
 
             string[] algs = { "RSA2048", "RSA3072", "RSA4096", "EC_P256", "EC_P384", "EC_P521" };
             for (int i = 0; i < algs.Length; i++)
@@ -37,17 +31,17 @@ public class KoalaTests
                 if (i == 0) Platform.RunTask(Koala(task), "9999", "1111"); // zły PIN, potem dobry
                 else Platform.RunTask(Koala(task), "1111");
                 string reply = Platform.Recorded("gen").Last();
-                Assert.Equal("ok", Field(reply, "status"));
-                File.WriteAllBytes(Cards.Run + "/platform/csr.der", Convert.FromBase64String(Field(reply, "csr")));
+                Assert.Equal("ok", Cards.Field(reply, "status"));
+                File.WriteAllBytes(Cards.Run + "/platform/csr.der", Convert.FromBase64String(Cards.Field(reply, "csr")));
                 Assert.Equal(0, Cards.Sh("openssl", "req -inform DER -in \"" + Cards.Run + "/platform/csr.der\" -verify -noout"));
             }
             string gen = Platform.Recorded("gen").Last();
-            string cardId = Field(gen, "smartcard_id"), model = Field(gen, "smartcard_model");
+            string cardId = Cards.Field(gen, "smartcard_id"), model = Cards.Field(gen, "smartcard_model");
             Assert.Equal("minevel_starcos3.5", model);
 
             Platform.RunTask(Koala("{\"command\":\"store_certificate\",\"smartcard_id\":\"" + cardId + "\",\"smartcard_model\":\"" + model
                 + "\",\"certificate_url\":\"" + web.Url("/certificate") + "\",\"sendResultTo\":\"" + web.Url("/result/store") + "\"}"), "1111");
-            Assert.Equal("ok", Field(Platform.Recorded("store").Last(), "status"));
+            Assert.Equal("ok", Cards.Field(Platform.Recorded("store").Last(), "status"));
 
             Pkcs11Wrapper p = Cards.Load("crypto3PKCS.dll");
             uint ses = Cards.Session(p, "Minevel S.A./cryptoMinevel3.5", null), n = 0;

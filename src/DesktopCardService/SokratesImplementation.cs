@@ -115,7 +115,7 @@ namespace DesktopCardService
             if (error != (uint)Pkcs11Const.CKR_OK)
                 s += error.ToString("X") + "H ";
 
-            // Device error details are fetched only for WKR_OK_PDR126 with a real session handle.
+            // Device error details are fetched only for CKR_FUNCTION_FAILED with a real session handle.
             // For any other result the session info is not queried.
             if (ses != 0 && error == (uint)Pkcs11Const.CKR_FUNCTION_FAILED)
                 if (p.W_GetSessionInfo(ses, ref si) == (uint)Pkcs11Const.CKR_OK)
