@@ -44,11 +44,16 @@ public class KoalaTests
             Assert.Equal("ok", Cards.Field(Platform.Recorded("store").Last(), "status"));
 
             Pkcs11Wrapper p = Cards.Load("crypto3PKCS.dll");
-            uint ses = Cards.Session(p, "Minevel S.A./cryptoMinevel3.5", null), n = 0;
+            uint ses = Cards.Session(p, "Minevel S.A./cryptoMinevel3.5", null);
             uint[] certs;
+            WK_ATTRIBUTE[] value;
             Assert.Equal(Pkcs11Const.CKR_OK, p.W_FindObjects(ses, new[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE) }, out certs));
             Assert.Single(certs);
-            Assert.Equal(0u, n);
+            Assert.Equal(Pkcs11Const.CKR_OK, p.W_GetAttributeValue(ses, certs[0], new[] { Pkcs11Const.CKA_VALUE }, out value));
+            var stored = new System.Security.Cryptography.X509Certificates.X509Certificate2((byte[])value[0].value);
+            Assert.Equal(model + ";" + cardId, stored.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false));
+            Assert.Equal("CN=Test CA, O=Test, C=PL", stored.Issuer);
+            p.W_CloseSession(ses);
 
             // sendResultTo bez https: zadanie odrzucone, nic nie wysłane
             Platform.RunTask(Koala("{\"command\":\"hello\",\"sendResultTo\":\"http://localhost:" + web.Port + "/result/plain\"}"));
