@@ -52,7 +52,7 @@ public class KoalaTests
             Assert.Equal(Pkcs11Const.CKR_OK, p.W_GetAttributeValue(ses, certs[0], new[] { Pkcs11Const.CKA_VALUE }, out value));
             var stored = new System.Security.Cryptography.X509Certificates.X509Certificate2((byte[])value[0].value);
             Assert.Equal(model + ";" + cardId, stored.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false));
-            Assert.Equal("CN=Test CA, O=Test, C=PL", stored.Issuer);
+            Assert.StartsWith("CN=Test CA ", stored.Issuer);
             p.W_CloseSession(ses);
 
             // sendResultTo bez https: zadanie odrzucone, nic nie wysłane

@@ -43,7 +43,7 @@ public class SokratesTests
         string list = ask("{\"command\":\"list_certificates\"," + c + "}");
         Assert.Equal("Jan Certum", Cards.Field(list, "subject"));
         Assert.Equal("PNOPL-80010112345", Cards.Field(list, "subject_serial_number"));
-        Assert.Equal("Test CA", Cards.Field(list, "issuer"));
+        Assert.StartsWith("Test CA ", Cards.Field(list, "issuer"));
         Assert.Equal(key, Cards.Field(list, "key_value"));
         Assert.Equal(cert, Cards.Field(list, "value"));
         Assert.Contains("\"keys_deleted\":true", ask("{\"command\":\"delete_certificate\"," + c + ",\"pin\":\"2222\",\"certificate\":\"" + cert + "\",\"delete_keys\":true}"));

@@ -38,10 +38,11 @@ export SOFTHSM2_CONF="$run/softhsm2.conf"
 token() { softhsm2-util --init-token --free --label "$1" --so-pin "$2" --pin "$3" >/dev/null; }
 p11() { pkcs11-tool --module "$softhsm" "$@" >/dev/null 2>&1; }
 
-# the test CA (kept from run to run, as the user's trust store holds it) and the e-ID certificates
+# the test CA (kept from run to run, as the user's trust store holds it; a name of its own, as cert-sync
+# files CAs by subject) and the e-ID certificates
 ca="$run/ca"
 [ -f "$ca/ca.key" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$ca/ca.key" -out "$ca/ca.pem" -days 3650 \
-  -subj "/C=PL/O=Test/CN=Test CA" -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null
+  -subj "/C=PL/O=Test/CN=Test CA $(openssl rand -hex 4)" -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null
 # the web platform stand-in's (stubs/platform/server.py) https certificate, trusted by Mono's store for the user
 openssl req -new -newkey rsa:2048 -nodes -keyout "$ca/localhost.key" -out "$ca/localhost.csr" -subj "/CN=localhost" 2>/dev/null
 printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' > "$ca/localhost.ext"
