@@ -38,8 +38,8 @@ export SOFTHSM2_CONF="$run/softhsm2.conf"
 token() { softhsm2-util --init-token --free --label "$1" --so-pin "$2" --pin "$3" >/dev/null; }
 p11() { pkcs11-tool --module "$softhsm" "$@" >/dev/null 2>&1; }
 
-# the test CA (kept from run to run, as the user's trust store holds it; a name of its own, as cert-sync
-# files CAs by subject) and the e-ID certificates
+# the test CA (kept from run to run, as the user's trust store holds it; a name of its own, as Mono's
+# stores file CAs by subject) and the e-ID certificates
 ca="$run/ca"
 [ -f "$ca/ca.key" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$ca/ca.key" -out "$ca/ca.pem" -days 3650 \
   -subj "/C=PL/O=Test/CN=Test CA $(openssl rand -hex 4)" -addext "basicConstraints=critical,CA:TRUE" 2>/dev/null
@@ -48,7 +48,11 @@ openssl req -new -newkey rsa:2048 -nodes -keyout "$ca/localhost.key" -out "$ca/l
 printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\n' > "$ca/localhost.ext"
 openssl x509 -req -in "$ca/localhost.csr" -CA "$ca/ca.pem" -CAkey "$ca/ca.key" -set_serial "0x$(openssl rand -hex 8)" \
   -days 365 -extfile "$ca/localhost.ext" -out "$ca/localhost.pem" 2>/dev/null
-cert-sync --user "$ca/ca.pem" >/dev/null
+openssl x509 -in "$ca/ca.pem" -outform DER -out "$ca/ca.cer"
+certmgr -add -c Trust "$ca/ca.cer" >/dev/null
+# Mono's TLS (BTLS) reads its own copy of the user's store: the CA filed under its subject hash
+mkdir -p "$HOME/.config/.mono/new-certs/Trust"
+cp "$ca/ca.pem" "$HOME/.config/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$ca/ca.pem").0"
 for t in presence authentication authorization qualified; do
   token "e-ID $t" 87654321 123456
   openssl req -new -newkey rsa:2048 -nodes -keyout "$ca/$t.key" -out "$ca/$t.csr" \
