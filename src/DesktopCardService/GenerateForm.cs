@@ -106,7 +106,7 @@ namespace DesktopCardService
 			bCancel.Text = Lang.GetText(Lang.BCancel);
 
 			// The texts are filled in before this modal box, so the form behind it is already
-			// complete. The change-PIN hint is added only for cards with the init flag.
+			// complete. The last-try hint is added only when the token reports its final PIN try.
 			if (showBadPinMB)
 			{
 				string txt = Lang.GetText(Lang.GenePinIncorrect);
