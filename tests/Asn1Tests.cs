@@ -59,6 +59,7 @@ public class Asn1Tests
         byte[] point = Hex("0441046b17d1f2e12c4247f8bce6e563a440f277037d812deb33a0f4a13945d898c2964fe342e2fe1a7f9b8ee7eb4a7c0f9e162bce33576b315ececbb6406837bf51f5");
         ECPublicKey ec = ECUtils.createECPublicKey(p256, point, true);
         Assert.Equal(32, ec.Qx.Length);
+        Assert.Equal(p256, ec.getEncodedOid());
         Asn1TLV pubInfo = ECUtils.ECPublicKey2PublicKeyInfo(ec);
         byte[] reqInfo = X509Utils.createCertificationRequestInfo(Name("cryptoCertum 3.5;77"), pubInfo).Encode();
 
@@ -134,6 +135,17 @@ public class Asn1Tests
         Assert.Equal(16, env.content.encAlgParam.Length);
         Assert.Equal(16, env.content.encContent.Length);
         Assert.Equal(rsa.KeySize / 8, env.recipient.encKey.Length);
+    }
+
+    // Znacznik w formie wielobajtowej (jak 5F1F) i bity nieużyte liczone od końca ciągu.
+    [Fact]
+    public void HighTagNumberIsReadAndUnusedBitsCountFromTheEnd()
+    {
+        uint tag = 0; byte[] val;
+        Assert.Equal(4u, Asn1Utils.decodeDer(Hex("5f1f01aa"), ref tag, out val));
+        Assert.Equal(0x5F1Fu, tag);
+        Assert.Equal(new byte[] { 0xAA }, val);
+        Assert.Equal(new byte[] { 7, 0x06, 0x80 }, Asn1Utils.encodeBitStringFromByteArray(new byte[] { 0x06, 0x80 }, true));
     }
 
     // Ścieżki błędów: ucięty DER, złe znaczniki, zła liczba elementów.

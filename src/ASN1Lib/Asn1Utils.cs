@@ -29,6 +29,7 @@ namespace ASN1Lib
                     t <<= 8;
                     t += derBuf[i];
                 } while ((derBuf[i] & 0x80) != 0);
+                i++;
             }
             else
             {
@@ -64,9 +65,8 @@ namespace ASN1Lib
                 tagLen = derBuf[i];
                 i++;
             }
-            // The cast to uint and the comparison reject any value that would run past the end of
-            // the buffer.
-            if ((uint)(i + tagLen) > derBuf.Length) { return 0; }
+            // Any value that would run past the end of the buffer is rejected.
+            if (tagLen > derBuf.Length - i) { return 0; }
             // When the length is zero, val stays null rather than becoming an empty array.
             if (tagLen != 0)
             {
@@ -507,8 +507,8 @@ namespace ASN1Lib
         }
 
         /// <summary>
-        /// When setUnusedBits is set, the unused count is taken from the leading zero bits of
-        /// data[0]. Public keys are passed with false, so the count stays 0.
+        /// When setUnusedBits is set, the unused count is taken from the trailing zero bits of the
+        /// last byte, at most 7. Public keys are passed with false, so the count stays 0.
         /// </summary>
         public static byte[] encodeBitStringFromByteArray(byte[] data, Boolean setUnusedBits)
         {
@@ -518,9 +518,9 @@ namespace ASN1Lib
             rv[0] = 0;
             if (setUnusedBits)
             {
-                for (byte m = 0x80; m != 0; m >>= 1)
+                for (byte m = 0x01; m != 0x80; m <<= 1)
                 {
-                    if ((data[0] & m) != 0) { break; }
+                    if ((data[data.Length - 1] & m) != 0) { break; }
                     rv[0]++;
                 }
             }

@@ -124,9 +124,11 @@ namespace ASN1Lib
             {
                 return null;
             }
-            // encKey may be null if the octet string decoding fails. Unlike encContent, this is
-            // not checked.
             recipientInfo.encKey = Asn1Utils.decodeOctetString(tlv.valList[3].val);
+            if (recipientInfo.encKey == null)
+            {
+                return null;
+            }
             return recipientInfo;
         }
 

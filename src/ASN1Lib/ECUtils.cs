@@ -13,8 +13,7 @@ namespace ASN1Lib
 
         public byte[] getEncodedOid()
         {
-            if(oid == null) { return null; }
-            return new Asn1TLV(6, oid).Encode(); 
+            return oid;
         }
 
         /// <summary>
@@ -230,7 +229,7 @@ namespace ASN1Lib
                     uint ub = 0;
                     byte[] aux = Asn1Utils.decodeBitString2ByteArray(ecKey.valList[i].valList[0].val, ref ub);
                     if(aux == null) { return null; }
-                    if(aux.Length < 2 && ((aux.Length-1) & 1) == 0) { return null; }
+                    if(aux.Length < 3 || ((aux.Length-1) & 1) != 0) { return null; }
                     // Only uncompressed points (0x04 prefix) are accepted. The coordinates split
                     // the bytes after the prefix in half, so 65 bytes give two 32-byte values.
                     if(aux[0] != 0x04)  { return null; }
