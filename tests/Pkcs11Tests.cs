@@ -127,6 +127,7 @@ public class Pkcs11Tests : IDisposable
         ECPublicKey ec = ECUtils.createECPublicKey(P256, point, true);
         byte[] spki = (byte[])Attr(p, ses, pub, C.CKA_PUBLIC_KEY_INFO);
         Assert.Equal(ECUtils.ECPublicKey2PublicKeyInfo(ec).Encode(), spki);
+        Assert.Equal(C.CKA_EC_PARAMS, C.txt2CKA(C.CKA2txt(C.CKA_EC_PARAMS)));
 
         byte[] hash = SHA256.Create().ComputeHash(new byte[] { 1, 2, 3 }), sig;
         Assert.Equal(C.CKR_OK, p.W_Sign(ses, new WK_MECHANISM(C.CKM_ECDSA, null), priv, hash, out sig));
@@ -172,6 +173,8 @@ public class Pkcs11Tests : IDisposable
         Assert.Equal(C.CKR_ATTRIBUTE_TYPE_INVALID, p.W_GetAttributeValue(ses, obj, new uint[] { C.CKA_LABEL, C.CKA_MODULUS }, out a));
         Assert.Equal(C.CKR_OK, p.W_DestroyObject(ses, obj));
         Assert.Equal(C.CKR_OK, p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(C.CKA_LABEL, "zmieniona") }, out found));
+        Assert.Empty(found);
+        Assert.Equal(C.CKR_OK, p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(C.CKA_CLASS, C.CKO_VENDOR_DEFINED) }, out found));
         Assert.Empty(found);
         Assert.Equal(C.CKR_OBJECT_HANDLE_INVALID, p.W_DestroyObject(ses, obj));
     }

@@ -1525,6 +1525,7 @@ namespace PKCS11Wrapper
             if (String.Compare(cka, "CKA_EXPONENT_1", true) == 0) return CKA_EXPONENT_1;
             if (String.Compare(cka, "CKA_EXPONENT_2", true) == 0) return CKA_EXPONENT_2;
             if (String.Compare(cka, "CKA_COEFFICIENT", true) == 0) return CKA_COEFFICIENT;
+            if (String.Compare(cka, "CKA_PUBLIC_KEY_INFO", true) == 0) return CKA_PUBLIC_KEY_INFO;
             if (String.Compare(cka, "CKA_PRIME", true) == 0) return CKA_PRIME;
             if (String.Compare(cka, "CKA_SUBPRIME", true) == 0) return CKA_SUBPRIME;
             if (String.Compare(cka, "CKA_BASE", true) == 0) return CKA_BASE;
@@ -1547,6 +1548,7 @@ namespace PKCS11Wrapper
             if (String.Compare(cka, "CKA_COPYABLE", true) == 0) return CKA_COPYABLE;
             if (String.Compare(cka, "CKA_DESTROYABLE", true) == 0) return CKA_DESTROYABLE;
 
+            if (String.Compare(cka, "CKA_EC_PARAMS", true) == 0) return CKA_EC_PARAMS;
             if (String.Compare(cka, "CKA_EC_POINT", true) == 0) return CKA_EC_POINT;
 
             if (String.Compare(cka, "CKA_SECONDARY_AUTH", true) == 0) return CKA_SECONDARY_AUTH;

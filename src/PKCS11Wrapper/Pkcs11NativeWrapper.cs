@@ -117,6 +117,7 @@ namespace PKCS11Wrapper
         {
             IntPtr funcPtr = IntPtr.Zero;
             PlatformID platId = Environment.OSVersion.Platform;
+            UnloadPKCS11();
 
             //Sprawdzamy platformę
             switch (platId)
@@ -173,8 +174,6 @@ namespace PKCS11Wrapper
                         {
                             extraFunc.C_SetAuthenticationMode = (NC_SetAuthenticationMode)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_SetAuthenticationMode));
                         }
-                        // Only the Windows branch looks up C_SetCAN. On other platforms
-                        // extraFunc.C_SetCAN stays null.
                         funcPtr = GetProcAddress(libHandle, "C_SetCAN");
                         if (funcPtr != IntPtr.Zero)
                         {
@@ -224,6 +223,11 @@ namespace PKCS11Wrapper
                         if (funcPtr != IntPtr.Zero)
                         {
                             extraFunc.C_SetAuthenticationMode = (NC_SetAuthenticationMode)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_SetAuthenticationMode));
+                        }
+                        funcPtr = dlsym(libHandle, "C_SetCAN");
+                        if (funcPtr != IntPtr.Zero)
+                        {
+                            extraFunc.C_SetCAN = (NC_SetCAN)Marshal.GetDelegateForFunctionPointer(funcPtr, typeof(NC_SetCAN));
                         }
                         return Pkcs11Const.CKR_OK;
                     }
@@ -281,7 +285,9 @@ namespace PKCS11Wrapper
             string libPath = libFileName;
             try
             {
-                // Paths longer than 256 characters are truncated to what fits in the buffer.
+                // Paths longer than 256 characters are truncated to what fits in the buffer. With
+                // nothing loaded the handle would name the host program, so the fallback stays.
+                if (libHandle == IntPtr.Zero) { return libPath; }
                 char[] libPathW = new char[256];
                 int libPathLen = GetModuleFileNameW(libHandle, libPathW, libPathW.Length);
                 libPath = new string(libPathW, 0, libPathLen);
@@ -308,12 +314,14 @@ namespace PKCS11Wrapper
                     uint libVerLen = 0;
                     IntPtr pLibVer = IntPtr.Zero;
                     // The "\\" sub-block selects the root VS_FIXEDFILEINFO. pLibVer then points
-                    // inside libVerInfo, so it is read immediately.
+                    // inside libVerInfo, so the array stays pinned until it is read.
+                    GCHandle pin = GCHandle.Alloc(libVerInfo, GCHandleType.Pinned);
                     if (VerQueryValueW(libVerInfo, "\\", ref pLibVer, ref libVerLen) != 0)
                     {
                         FIXEDFILEINFO libVerMod = (FIXEDFILEINFO)Marshal.PtrToStructure(pLibVer, typeof(FIXEDFILEINFO));
                         libVer = (libVerMod.dwFileVersionMS >> 16).ToString() + "." + (libVerMod.dwFileVersionMS & 0x0000FFFF).ToString() + "." + (libVerMod.dwFileVersionLS >> 16).ToString() + "." + (libVerMod.dwFileVersionLS & 0x0000FFFF).ToString();
                     }
+                    pin.Free();
                 }
             }
             catch

@@ -26,7 +26,7 @@ namespace PKCS11Wrapper
             Marshal.Copy(putf8char, bUtf8Char, 0, utf8charLen);
             System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
             char[] singleChar = new char[d.GetCharCount(bUtf8Char, 0, utf8charLen, flush: true)];
-            d.GetChars(bUtf8Char, 0, utf8charLen, singleChar, 0);
+            d.GetChars(bUtf8Char, 0, utf8charLen, singleChar, 0, flush: true);
             return new string(singleChar);
         }
 
@@ -38,7 +38,7 @@ namespace PKCS11Wrapper
         {
             System.Text.Encoder e = System.Text.Encoding.UTF8.GetEncoder();
             byte[] retVal = new byte[e.GetByteCount(txt.ToCharArray(), 0, txt.Length, flush: true)];
-            e.GetBytes(txt.ToCharArray(), 0, txt.Length, retVal, 0, flush: false);
+            e.GetBytes(txt.ToCharArray(), 0, txt.Length, retVal, 0, flush: true);
             return retVal;
         }
 
@@ -56,9 +56,8 @@ namespace PKCS11Wrapper
             {
                 cAttr.ulValueLen = 4;
                 cAttr.pValue = Marshal.AllocHGlobal((int)cAttr.ulValueLen);
-                // Convert.ToInt32 throws OverflowException for uint values above int.MaxValue,
-                // such as 0x80000000.
-                Marshal.WriteInt32(cAttr.pValue, Convert.ToInt32(wAttr.value));
+                // uint values above int.MaxValue, such as 0x80000000, keep their bits.
+                Marshal.WriteInt32(cAttr.pValue, unchecked((int)Convert.ToInt64(wAttr.value)));
                 return Pkcs11Const.CKR_OK;
             }
             if (wAttrTyp == typeof(int[]) || wAttrTyp == typeof(uint[]))

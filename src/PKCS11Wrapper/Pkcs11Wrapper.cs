@@ -174,10 +174,10 @@ namespace PKCS11Wrapper
 
 
             // The second call may lower slotCount. Only that many entries are read, and any
-            // entries left over in slotList stay zero.
+            // entries left over in slotList stay zero. On failure nothing is read.
             rv = nativeFunc.C_GetSlotList(cka_tokenPresent, p, ref slotCount);
 
-            for (long i = 0; i < slotCount; i++)
+            for (long i = 0; rv == (uint)Pkcs11Const.CKR_OK && i < slotCount; i++)
             {
                 // Slot IDs are read as 32-bit values, which matches the uint handle type used
                 // throughout this wrapper.
@@ -770,6 +770,8 @@ namespace PKCS11Wrapper
             if ((rv != (uint)Pkcs11Const.CKR_OK) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_SENSITIVE) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID) && (rv != (uint)Pkcs11Const.CKR_BUFFER_TOO_SMALL))
             {
                 attributes = new WK_ATTRIBUTE[0];
+                Pkcs11Utils.FreeTemplatePtr(ref pTemplate);
+                Pkcs11Utils.FreeCKAttributeValues(ref ckTemplate);
                 return rv;
             }
             Pkcs11Utils.TemplatePtr2CKAttributes(ref pTemplate, ref ckTemplate);
@@ -886,6 +888,7 @@ namespace PKCS11Wrapper
                 {
                     Marshal.FreeHGlobal(p);
                     objects = new uint[0];
+                    nativeFunc.C_FindObjectsFinal(hSession);
                     return rv;
                 }
 
