@@ -572,7 +572,7 @@ namespace DesktopCardService
 			// zamknięcie połączenia serwera
 			try
 			{
-				serverSock.Disconnect(false);
+				if (serverSock.Connected) serverSock.Disconnect(false);
 				serverSock.Dispose();
 			}
 			catch (Exception ex)

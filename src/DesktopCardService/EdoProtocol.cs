@@ -78,6 +78,8 @@ namespace DesktopCardService
                     if (Config.ProxyPass != "")
                         a.Password = Config.ProxyPass;
                     ws.Options.Proxy = new WebProxy(a.Uri);
+                    if (Config.ProxyUser != "")
+                        ws.Options.Proxy.Credentials = new NetworkCredential(Config.ProxyUser, Config.ProxyPass);
                 }
                 catch { }
             }

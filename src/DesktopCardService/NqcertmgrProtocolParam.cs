@@ -656,7 +656,7 @@ namespace DesktopCardService
                     // An unknown command still returns true with an invalid_command reply, so the
                     // platform is told.
                     errorText=STATUS_COMMAND_INVALID;
-                    response = "{\"status\":\"" + STATUS_COMMAND_INVALID + "\"}";
+                    response = "{\"taskId\":\"" + task + "\",\"status\":\"" + STATUS_COMMAND_INVALID + "\"}";
                     break;
             }
 

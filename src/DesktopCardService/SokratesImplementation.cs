@@ -338,6 +338,7 @@ namespace DesktopCardService
             ses = 0;
             
             uint slotID = 0;
+            bool found = false;
             if (cardList != null)
                 for (int i = 0; i < cardList.Length; i++)
                 {
@@ -351,12 +352,11 @@ namespace DesktopCardService
                             return ERROR_CARD_NOT_INITIALIZED;
                         slotID = cardList[i].slotID;
                         cardModel = cardList[i].cardModel;
+                        found = true;
                         break;
                     }
                 }
-            // Slot ID 0 doubles as the "not found" marker, so a card in a slot with ID 0 would be
-            // reported as ERROR_CARD_NOT_FOUND.
-            if (slotID == 0)
+            if (!found)
                 return ERROR_CARD_NOT_FOUND;
 
             // A read-write session is opened because callers may log in, create objects or destroy

@@ -105,7 +105,7 @@ namespace DesktopCardService
 
 			try
 			{
-				serverSock.Disconnect(false);
+				if (serverSock.Connected) serverSock.Disconnect(false);
 				serverSock.Dispose();
 			}
 			catch (Exception e)
