@@ -175,8 +175,7 @@ namespace ASN1Lib
         {
             if(valList != null)
             {
-                byte[] D = encodeTLVList(valList);
-                return Asn1Utils.encodeDer(tag, D);
+                return Asn1Utils.encodeDer(tag, encodeTLVList(valList));
             }
             return Asn1Utils.encodeDer(tag, val);
         }

@@ -76,7 +76,7 @@ namespace ASN1Lib
 
         /// <summary>
         /// Only version-0 KeyTransRecipientInfo with an issuer-and-serial identifier is accepted.
-        /// The key algorithm must be one that getAlgIDFormAlgoritmInfo recognises.
+        /// The key algorithm must be one that getAlgIDFromAlgorithmInfo recognises.
         /// </summary>
         public static PKCS7RecipientInfo decodeRecipientInfo(Asn1TLV tlv)
         {
@@ -119,7 +119,7 @@ namespace ASN1Lib
             }
             PKCS7RecipientInfo recipientInfo = new PKCS7RecipientInfo();
             recipientInfo.issuer = recipientIdentifier;
-            recipientInfo.keyAlgID = X509Utils.getAlgIDFormAlgoritmInfo(tlv.valList[2], out recipientInfo.keyAlgParam);
+            recipientInfo.keyAlgID = X509Utils.getAlgIDFromAlgorithmInfo(tlv.valList[2], out recipientInfo.keyAlgParam);
             if (recipientInfo.keyAlgID == 0)
             {
                 return null;
@@ -159,7 +159,7 @@ namespace ASN1Lib
 
         /// <summary>
         /// The content type must be plain data. The algorithm can be anything
-        /// getAlgIDFormAlgoritmInfo accepts, not only AES, so callers need to check encAlgID.
+        /// getAlgIDFromAlgorithmInfo accepts, not only AES, so callers need to check encAlgID.
         /// </summary>
         public static PKCS7EncryptedContentInfo decodeEncryptedContentInfo(Asn1TLV tlv)
         {
@@ -191,7 +191,7 @@ namespace ASN1Lib
             }
 
             PKCS7EncryptedContentInfo encryptedContentInfo = new PKCS7EncryptedContentInfo();
-            encryptedContentInfo.encAlgID = X509Utils.getAlgIDFormAlgoritmInfo(tlv.valList[1], out encryptedContentInfo.encAlgParam);
+            encryptedContentInfo.encAlgID = X509Utils.getAlgIDFromAlgorithmInfo(tlv.valList[1], out encryptedContentInfo.encAlgParam);
             if (encryptedContentInfo.encAlgID == 0)
             {
                 return null;

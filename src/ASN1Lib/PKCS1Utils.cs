@@ -135,10 +135,10 @@ namespace ASN1Lib
         }
 
         /// <summary>
-        /// Builds SEQUENCE { SEQUENCE { oid, NULL }, OCTET STRING }. The second argument becomes
-        /// the OCTET STRING, so it must be the hash value that the signature covers.
+        /// Builds SEQUENCE { SEQUENCE { oid, NULL }, OCTET STRING }. The hash becomes the OCTET
+        /// STRING, so it must be the hash value that the signature covers.
         /// </summary>
-        public static Asn1TLV createDigestInfo(byte[] oid, byte[] signature)
+        public static Asn1TLV createDigestInfo(byte[] oid, byte[] hash)
         {
             Asn1TLV digestInfo = new Asn1TLV(0x30, null);
             digestInfo.valList = new List<Asn1TLV>();
@@ -146,7 +146,7 @@ namespace ASN1Lib
             digestInfo.valList[0].valList = new List<Asn1TLV>();
             digestInfo.valList[0].valList.Add(new Asn1TLV(0x06, oid));
             digestInfo.valList[0].valList.Add(new Asn1TLV(0x05, null));
-            digestInfo.valList.Add(new Asn1TLV(0x04, signature));
+            digestInfo.valList.Add(new Asn1TLV(0x04, hash));
             return digestInfo;
         }
     }

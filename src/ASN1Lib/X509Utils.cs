@@ -52,7 +52,7 @@ namespace ASN1Lib
         /// any shape or OID it does not accept. algParam is set only for AES-256-CBC and is null
         /// otherwise.
         /// </summary>
-        public static UInt32 getAlgIDFormAlgoritmInfo(Asn1TLV tlv, out Byte[] algParam)
+        public static UInt32 getAlgIDFromAlgorithmInfo(Asn1TLV tlv, out Byte[] algParam)
         {
             algParam = null;
 
@@ -279,10 +279,10 @@ namespace ASN1Lib
         /// The caller's list is used as the child list directly, without a copy, so later changes
         /// to it show up in the Name.
         /// </summary>
-        public static Asn1TLV createName(List<Asn1TLV> attibutes)
+        public static Asn1TLV createName(List<Asn1TLV> attributes)
         {
             Asn1TLV Name = new Asn1TLV(48);
-            Name.valList = attibutes;
+            Name.valList = attributes;
             return (Name);
         }
 
@@ -490,7 +490,7 @@ namespace ASN1Lib
             // The TBS is re-encoded from its tag and content so the caller gets bytes to check the
             // signature against.
             tbsCertificate = Asn1Utils.encodeDer(cert.valList[0].tag, cert.valList[0].val);
-            algID = X509Utils.getAlgIDFormAlgoritmInfo(cert.valList[1], out algParam);
+            algID = X509Utils.getAlgIDFromAlgorithmInfo(cert.valList[1], out algParam);
             if (algID == 0)
             {
                 return (false);
