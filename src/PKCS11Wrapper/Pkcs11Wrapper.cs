@@ -118,7 +118,7 @@ namespace PKCS11Wrapper
             uint rv = nativeFunc.C_GetInfo(refCkInfo);
             // The output structure is filled only on success, so on failure the caller's wInfo
             // keeps whatever it held before.
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 CK_INFO info = (CK_INFO)Marshal.PtrToStructure(refCkInfo, typeof(CK_INFO));
                 wInfo.cryptokiVersion = info.cryptokiVersion;
@@ -164,7 +164,7 @@ namespace PKCS11Wrapper
             // The array is sized before the error check, so callers always get a non-null array,
             // which is empty on failure or when there are no slots.
             slotList = new uint[slotCount];
-            if ((rv != (uint)Pkcs11Const.CKR_OK) || (slotCount == 0))
+            if ((rv != Pkcs11Const.CKR_OK) || (slotCount == 0))
                 return rv;
 
 
@@ -177,7 +177,7 @@ namespace PKCS11Wrapper
             // entries left over in slotList stay zero. On failure nothing is read.
             rv = nativeFunc.C_GetSlotList(cka_tokenPresent, p, ref slotCount);
 
-            for (long i = 0; rv == (uint)Pkcs11Const.CKR_OK && i < slotCount; i++)
+            for (long i = 0; rv == Pkcs11Const.CKR_OK && i < slotCount; i++)
             {
                 // Slot IDs are read as 32-bit values, which matches the uint handle type used
                 // throughout this wrapper.
@@ -208,11 +208,11 @@ namespace PKCS11Wrapper
             uint rv = nativeFunc.C_GetSlotInfo(slotID, refCkSlotInfo);
             // A slot with no token present still has valid slot information. That code is mapped
             // to success so the structure is read and returned.
-            if (rv == (uint)Pkcs11Const.CKR_TOKEN_NOT_PRESENT)
+            if (rv == Pkcs11Const.CKR_TOKEN_NOT_PRESENT)
             {
-                rv = (uint)Pkcs11Const.CKR_OK;
+                rv = Pkcs11Const.CKR_OK;
             }
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 CK_SLOT_INFO slotInfo = (CK_SLOT_INFO)Marshal.PtrToStructure(refCkSlotInfo, typeof(CK_SLOT_INFO));
 
@@ -247,7 +247,7 @@ namespace PKCS11Wrapper
 
 
             uint rv = nativeFunc.C_GetTokenInfo(slotID, refCkTokenInfo);
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 CK_TOKEN_INFO tokenInfo = (CK_TOKEN_INFO)Marshal.PtrToStructure(refCkTokenInfo, typeof(CK_TOKEN_INFO));
 
@@ -298,12 +298,12 @@ namespace PKCS11Wrapper
             uint rv = nativeFunc.C_GetMechanismList(slotID, new IntPtr(), ref mechanismCount);
             // A size query that reports a too-small buffer still gives a usable count, so it is
             // treated as success and the list is fetched.
-            if (rv == (uint)Pkcs11Const.CKR_BUFFER_TOO_SMALL)
+            if (rv == Pkcs11Const.CKR_BUFFER_TOO_SMALL)
             {
-                rv = (uint)Pkcs11Const.CKR_OK;
+                rv = Pkcs11Const.CKR_OK;
             }
             mechanismList = new uint[mechanismCount];
-            if ((rv != (uint)Pkcs11Const.CKR_OK) || (mechanismCount == 0))
+            if ((rv != Pkcs11Const.CKR_OK) || (mechanismCount == 0))
                 return rv;
 
             IntPtr p = Marshal.AllocHGlobal(sizeof(uint) * (int)mechanismCount);
@@ -342,7 +342,7 @@ namespace PKCS11Wrapper
 
             uint rv = nativeFunc.C_GetMechanismInfo(slotID, type, refCkMechanismInfo);
 
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 CK_MECHANISM_INFO mechanismInfo = (CK_MECHANISM_INFO)Marshal.PtrToStructure(refCkMechanismInfo, typeof(CK_MECHANISM_INFO));
 
@@ -508,7 +508,7 @@ namespace PKCS11Wrapper
 
 
             uint rv = nativeFunc.C_GetSessionInfo(hSession, refCkSessionInfo);
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 CK_SESSION_INFO sessionInfo = (CK_SESSION_INFO)Marshal.PtrToStructure(refCkSessionInfo, typeof(CK_SESSION_INFO));
 
@@ -542,7 +542,7 @@ namespace PKCS11Wrapper
             // array without a second call.
             uint rv = nativeFunc.C_GetOperationState(hSession, new IntPtr(), ref operationStateLen);
             operationState = new byte[operationStateLen];
-            if ((rv != (uint)Pkcs11Const.CKR_OK) || (operationStateLen == 0))
+            if ((rv != Pkcs11Const.CKR_OK) || (operationStateLen == 0))
                 return rv;
 
 
@@ -642,7 +642,7 @@ namespace PKCS11Wrapper
             // The managed attributes are converted first. If conversion fails, nothing native has
             // been allocated yet, so returning directly leaks nothing.
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr pTemplate = Pkcs11Utils.CKAttributes2TemplatePtr(ckTemplate);
@@ -679,7 +679,7 @@ namespace PKCS11Wrapper
 
             CK_ATTRIBUTE[] ckTemplate;
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr pTemplate = Pkcs11Utils.CKAttributes2TemplatePtr(ckTemplate);
@@ -748,7 +748,7 @@ namespace PKCS11Wrapper
             // return the other lengths, so those codes are accepted alongside success.
             uint rv = nativeFunc.C_GetAttributeValue(hSession, hObject, pTemplate, ulCount);
 
-            if ((rv != (uint)Pkcs11Const.CKR_OK) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_SENSITIVE) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID) && rv != (uint)Pkcs11Const.CKR_BUFFER_TOO_SMALL)
+            if ((rv != Pkcs11Const.CKR_OK) && (rv != Pkcs11Const.CKR_ATTRIBUTE_SENSITIVE) && (rv != Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID) && rv != Pkcs11Const.CKR_BUFFER_TOO_SMALL)
             {
                 attributes = new WK_ATTRIBUTE[0];
                 Pkcs11Utils.FreeTemplatePtr(ref pTemplate);
@@ -767,7 +767,7 @@ namespace PKCS11Wrapper
             // This second call fills the values. The same non-fatal codes are tolerated, so some
             // entries may carry no value.
             rv = nativeFunc.C_GetAttributeValue(hSession, hObject, pTemplate, (uint)arrayOfAttributeTypes.Length);
-            if ((rv != (uint)Pkcs11Const.CKR_OK) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_SENSITIVE) && (rv != (uint)Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID) && (rv != (uint)Pkcs11Const.CKR_BUFFER_TOO_SMALL))
+            if ((rv != Pkcs11Const.CKR_OK) && (rv != Pkcs11Const.CKR_ATTRIBUTE_SENSITIVE) && (rv != Pkcs11Const.CKR_ATTRIBUTE_TYPE_INVALID) && (rv != Pkcs11Const.CKR_BUFFER_TOO_SMALL))
             {
                 attributes = new WK_ATTRIBUTE[0];
                 Pkcs11Utils.FreeTemplatePtr(ref pTemplate);
@@ -809,7 +809,7 @@ namespace PKCS11Wrapper
 
             CK_ATTRIBUTE[] ckTemplate;
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr pTemplate = Pkcs11Utils.CKAttributes2TemplatePtr(ckTemplate);
@@ -844,7 +844,7 @@ namespace PKCS11Wrapper
 
             CK_ATTRIBUTE[] ckTemplate;
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 objects = new uint[0];
                 return rv;
@@ -859,7 +859,7 @@ namespace PKCS11Wrapper
             Pkcs11Utils.FreeTemplatePtr(ref pTemplate);
             Pkcs11Utils.FreeCKAttributeValues(ref ckTemplate);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 objects = new uint[0];
                 return rv;
@@ -884,7 +884,7 @@ namespace PKCS11Wrapper
                 // buffer always has room, because it grows by 1024 bytes before every further
                 // call.
                 rv = nativeFunc.C_FindObjects(hSession, (IntPtr)(p.ToInt64() + (objectsCount * sizeof(uint))), (uint)(maxObjectCount / sizeof(uint)), ref objectCount);
-                if (rv != (uint)Pkcs11Const.CKR_OK)
+                if (rv != Pkcs11Const.CKR_OK)
                 {
                     Marshal.FreeHGlobal(p);
                     objects = new uint[0];
@@ -942,7 +942,7 @@ namespace PKCS11Wrapper
             // to free.
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 encryptedData = new byte[0];
                 return rv;
@@ -954,7 +954,7 @@ namespace PKCS11Wrapper
             rv = nativeFunc.C_EncryptInit(hSession, p, hKey);
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 encryptedData = new byte[0];
                 return rv;
@@ -971,7 +971,7 @@ namespace PKCS11Wrapper
             // This first call passes a null output buffer to learn the ciphertext length. In
             // PKCS#11 this does not end the operation, so the second call can still run.
             rv = nativeFunc.C_Encrypt(hSession, x, (uint)data.Length, new IntPtr(), ref encryptedDataLen);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Marshal.FreeHGlobal(x);
                 encryptedData = new byte[0];
@@ -984,7 +984,7 @@ namespace PKCS11Wrapper
             // copied, and any bytes beyond them stay zero.
             rv = nativeFunc.C_Encrypt(hSession, x, (uint)data.Length, encData, ref encryptedDataLen);
             Marshal.FreeHGlobal(x);
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 Marshal.Copy(encData, encryptedData, 0, (int)encryptedDataLen);
             }
@@ -1011,7 +1011,7 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 data = new byte[0];
                 return rv;
@@ -1021,7 +1021,7 @@ namespace PKCS11Wrapper
             rv = nativeFunc.C_DecryptInit(hSession, p, hKey);
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 data = new byte[0];
                 return rv;
@@ -1034,7 +1034,7 @@ namespace PKCS11Wrapper
             // This is the same two-call pattern as encryption: a null buffer first to get the
             // plaintext length.
             rv = nativeFunc.C_Decrypt(hSession, x, (uint)encryptedData.Length, new IntPtr(), ref dataLen);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Marshal.FreeHGlobal(x);
                 data = new byte[0];
@@ -1047,7 +1047,7 @@ namespace PKCS11Wrapper
             // once padding is removed. Only dataLen bytes are copied.
             rv = nativeFunc.C_Decrypt(hSession, x, (uint)encryptedData.Length, out_data, ref dataLen);
             Marshal.FreeHGlobal(x);
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 Marshal.Copy(out_data, data, 0, (int)dataLen);
             }
@@ -1071,7 +1071,7 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 digest = new byte[0];
                 return rv;
@@ -1081,7 +1081,7 @@ namespace PKCS11Wrapper
             rv = nativeFunc.C_DigestInit(hSession, p);
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 digest = new byte[0];
                 return rv;
@@ -1095,7 +1095,7 @@ namespace PKCS11Wrapper
             // This size query returns the digest length for the chosen mechanism before the real
             // call.
             rv = nativeFunc.C_Digest(hSession, x, (uint)data.Length, new IntPtr(), ref digestLen);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Marshal.FreeHGlobal(x);
                 digest = new byte[0];
@@ -1106,7 +1106,7 @@ namespace PKCS11Wrapper
             IntPtr dig = Marshal.AllocHGlobal((int)digestLen);
             rv = nativeFunc.C_Digest(hSession, x, (uint)data.Length, dig, ref digestLen);
             Marshal.FreeHGlobal(x);
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 Marshal.Copy(dig, digest, 0, (int)digestLen);
                 
@@ -1132,7 +1132,7 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 signature = new byte[0];
                 return rv;
@@ -1142,7 +1142,7 @@ namespace PKCS11Wrapper
             rv = nativeFunc.C_SignInit(hSession, p, hKey);
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 signature = new byte[0];
                 return rv;
@@ -1156,7 +1156,7 @@ namespace PKCS11Wrapper
             // This size query returns the signature length. The real call then produces the
             // signature into a buffer of that size.
             rv = nativeFunc.C_Sign(hSession, x, (uint)data.Length, new IntPtr(), ref signatureLen);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Marshal.FreeHGlobal(x);
                 signature = new byte[0];
@@ -1171,7 +1171,7 @@ namespace PKCS11Wrapper
 
             // On failure the signature array keeps the length from the size query but is still all
             // zeros.
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 Marshal.Copy(sig, signature, 0, (int)signatureLen);
                 
@@ -1198,14 +1198,14 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr p = Pkcs11Utils.CKMechanism2Ptr(ckMchnsm);
             rv = nativeFunc.C_VerifyInit(hSession, p, hKey);
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr x = Marshal.AllocHGlobal(data.Length);
@@ -1238,7 +1238,7 @@ namespace PKCS11Wrapper
         {
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             // The mechanism is converted before the template. If template conversion fails, the
@@ -1253,7 +1253,7 @@ namespace PKCS11Wrapper
 
 
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref pMchnsm);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1289,7 +1289,7 @@ namespace PKCS11Wrapper
         {
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr pMchnsm = Pkcs11Utils.CKMechanism2Ptr(ckMchnsm);
@@ -1303,7 +1303,7 @@ namespace PKCS11Wrapper
             // Each template is converted in turn. If a later one fails, everything built so far is
             // freed.
             rv = Pkcs11Utils.WKAttributes2CKAttributes(publicKeyTemplate, out ckPublicKeyTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref pMchnsm);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1320,7 +1320,7 @@ namespace PKCS11Wrapper
                 privKeyCount = (uint)privateKeyTemplate.Length;
 
             rv = Pkcs11Utils.WKAttributes2CKAttributes(privateKeyTemplate, out ckPrivateKeyTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref pMchnsm);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1363,7 +1363,7 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 wrappedKey = new byte[0];
                 return rv;
@@ -1377,7 +1377,7 @@ namespace PKCS11Wrapper
             // because the second call needs it.
             rv = nativeFunc.C_WrapKey(hSession, p, hWrappingKey, hKey, new IntPtr(), ref wrappedKeyLen);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref p);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1392,7 +1392,7 @@ namespace PKCS11Wrapper
             Pkcs11Utils.FreeMechanismPtr(ref p);
             Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
 
-            if (rv == (uint)Pkcs11Const.CKR_OK)
+            if (rv == Pkcs11Const.CKR_OK)
             {
                 Marshal.Copy(wrappedKeyP, wrappedKey, 0, (int)wrappedKeyLen);
             }
@@ -1419,7 +1419,7 @@ namespace PKCS11Wrapper
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
 
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 wrappedKey = new byte[0];
                 return rv;
@@ -1434,7 +1434,7 @@ namespace PKCS11Wrapper
                 ulCount = (uint)template.Length;
 
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref pMchnsm);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1470,7 +1470,7 @@ namespace PKCS11Wrapper
         {
             CK_MECHANISM ckMchnsm = new CK_MECHANISM();
             uint rv = Pkcs11Utils.CreateCKMechanismFromWKMechanism(mechanism, ref ckMchnsm);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
                 return rv;
 
             IntPtr pMchnsm = Pkcs11Utils.CKMechanism2Ptr(ckMchnsm);
@@ -1483,7 +1483,7 @@ namespace PKCS11Wrapper
                 ulCount = (uint)template.Length;
 
             rv = Pkcs11Utils.WKAttributes2CKAttributes(template, out ckTemplate);
-            if (rv != (uint)Pkcs11Const.CKR_OK)
+            if (rv != Pkcs11Const.CKR_OK)
             {
                 Pkcs11Utils.FreeMechanismPtr(ref pMchnsm);
                 Pkcs11Utils.FreeCKMechanism(ref ckMchnsm, mechanism.GetType());
@@ -1586,7 +1586,7 @@ namespace PKCS11Wrapper
         {
             // The optional extra entry points may be absent from the loaded library. A missing one
             // is reported as not supported instead of being called.
-            if (extraFunc.C_GetPINCounter == null) return (uint)Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
+            if (extraFunc.C_GetPINCounter == null) return Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
             return extraFunc.C_GetPINCounter(hSession, userType, ref currentCounter, ref maxCounter);
         }
 
@@ -1598,7 +1598,7 @@ namespace PKCS11Wrapper
         /// <returns>uint</returns>
         public uint W_SetAuthenticationMode(uint hSession, uint authMode)
         {
-            if (extraFunc.C_SetAuthenticationMode == null) return (uint)Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
+            if (extraFunc.C_SetAuthenticationMode == null) return Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
             return extraFunc.C_SetAuthenticationMode(hSession, authMode);
         }
 
@@ -1610,7 +1610,7 @@ namespace PKCS11Wrapper
         /// <returns>uint</returns>
         public uint W_SetCAN(uint slotID, string can)
         {
-            if (extraFunc.C_SetCAN == null) return (uint)Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
+            if (extraFunc.C_SetCAN == null) return Pkcs11Const.CKR_FUNCTION_NOT_SUPPORTED;
             byte[] utfCAN = Pkcs11Utils.string2utf8(can);
             // A terminating zero byte is appended after the encoded CAN, but the length passed
             // excludes it. For example, a 6-byte CAN gives a 7-byte array with length 6.
