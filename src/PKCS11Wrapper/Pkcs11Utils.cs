@@ -25,9 +25,9 @@ namespace PKCS11Wrapper
             byte[] bUtf8Char = new byte[utf8charLen];
             Marshal.Copy(putf8char, bUtf8Char, 0, utf8charLen);
             System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-            char[] singleChar = new char[d.GetCharCount(bUtf8Char, 0, utf8charLen, flush: true)];
-            d.GetChars(bUtf8Char, 0, utf8charLen, singleChar, 0, flush: true);
-            return new string(singleChar);
+            char[] chars = new char[d.GetCharCount(bUtf8Char, 0, utf8charLen, flush: true)];
+            d.GetChars(bUtf8Char, 0, utf8charLen, chars, 0, flush: true);
+            return new string(chars);
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace PKCS11Wrapper
             {
                 for (int i = 0; i < attrs.Length; i++)
                 {
-                    attrs[i] = (CK_ATTRIBUTE)Marshal.PtrToStructure((IntPtr)((pTemplate.ToInt64()) + (i * Marshal.SizeOf(attrs[i]))), ((CK_ATTRIBUTE)attrs[i]).GetType());
+                    attrs[i] = (CK_ATTRIBUTE)Marshal.PtrToStructure((IntPtr)((pTemplate.ToInt64()) + (i * Marshal.SizeOf(attrs[i]))), attrs[i].GetType());
                 }
                 Marshal.FreeHGlobal(pTemplate);
                 pTemplate = IntPtr.Zero;

@@ -73,14 +73,14 @@ namespace PKCS11Wrapper
             // configdir='C:\\db'.
             for (int i = 0; i < dbPath.Length; i++)
             {
-                if (dbPath.ToCharArray()[i] == '\\')
+                if (dbPath[i] == '\\')
                 {
                     args.LibraryParameters += "\\";
                     args.LibraryParameters += "\\";
                 }
                 else
                 {
-                    args.LibraryParameters += dbPath.ToCharArray()[i];
+                    args.LibraryParameters += dbPath[i];
                 }
             }
 
@@ -153,13 +153,13 @@ namespace PKCS11Wrapper
         {
             uint slotCount = 0;
 
-            byte cka_tokenPresent = 0;
+            byte ckTokenPresent = Pkcs11Const.CK_FALSE;
             if (tokenPresent)
-                cka_tokenPresent = 0x01;
+                ckTokenPresent = Pkcs11Const.CK_TRUE;
 
             // This is the first of two calls. A null buffer asks only for the slot count, and the
             // second call fills a buffer of that size.
-            uint rv = nativeFunc.C_GetSlotList(cka_tokenPresent, new IntPtr(), ref slotCount);
+            uint rv = nativeFunc.C_GetSlotList(ckTokenPresent, new IntPtr(), ref slotCount);
 
             // The array is sized before the error check, so callers always get a non-null array,
             // which is empty on failure or when there are no slots.
@@ -175,7 +175,7 @@ namespace PKCS11Wrapper
 
             // The second call may lower slotCount. Only that many entries are read, and any
             // entries left over in slotList stay zero. On failure nothing is read.
-            rv = nativeFunc.C_GetSlotList(cka_tokenPresent, p, ref slotCount);
+            rv = nativeFunc.C_GetSlotList(ckTokenPresent, p, ref slotCount);
 
             for (long i = 0; rv == Pkcs11Const.CKR_OK && i < slotCount; i++)
             {
@@ -499,9 +499,9 @@ namespace PKCS11Wrapper
         /// Get Session Info W
         /// </summary>
         /// <param name="hSession">hSession</param>
-        /// <param name="wSesionInfo">wSesionInfo</param>
+        /// <param name="wSessionInfo">wSessionInfo</param>
         /// <returns>uint</returns>
-        public uint W_GetSessionInfo(uint hSession, ref WK_SESSION_INFO wSesionInfo)
+        public uint W_GetSessionInfo(uint hSession, ref WK_SESSION_INFO wSessionInfo)
         {
             IntPtr refCkSessionInfo = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CK_SESSION_INFO)));
 
@@ -512,10 +512,10 @@ namespace PKCS11Wrapper
             {
                 CK_SESSION_INFO sessionInfo = (CK_SESSION_INFO)Marshal.PtrToStructure(refCkSessionInfo, typeof(CK_SESSION_INFO));
 
-                wSesionInfo.slotID = sessionInfo.slotID;
-                wSesionInfo.state = sessionInfo.state;
-                wSesionInfo.flags = sessionInfo.flags;
-                wSesionInfo.ulDeviceError = sessionInfo.ulDeviceError;
+                wSessionInfo.slotID = sessionInfo.slotID;
+                wSessionInfo.state = sessionInfo.state;
+                wSessionInfo.flags = sessionInfo.flags;
+                wSessionInfo.ulDeviceError = sessionInfo.ulDeviceError;
             }
 
             Marshal.FreeHGlobal(refCkSessionInfo);
@@ -872,8 +872,8 @@ namespace PKCS11Wrapper
 
             // This is a byte count, not a handle count. It sets both the initial buffer size and
             // the per-call limit of 256 four-byte handles.
-            Int32 maxObjectCount = 1024;
-            Int32 bufSize = maxObjectCount;
+            Int32 maxObjectBytes = 1024;
+            Int32 bufSize = maxObjectBytes;
             IntPtr p = Marshal.AllocHGlobal(bufSize);
 
 
@@ -883,7 +883,7 @@ namespace PKCS11Wrapper
                 // just past the handles already collected, at byte offset objectsCount * 4. The
                 // buffer always has room, because it grows by 1024 bytes before every further
                 // call.
-                rv = nativeFunc.C_FindObjects(hSession, (IntPtr)(p.ToInt64() + (objectsCount * sizeof(uint))), (uint)(maxObjectCount / sizeof(uint)), ref objectCount);
+                rv = nativeFunc.C_FindObjects(hSession, (IntPtr)(p.ToInt64() + (objectsCount * sizeof(uint))), (uint)(maxObjectBytes / sizeof(uint)), ref objectCount);
                 if (rv != Pkcs11Const.CKR_OK)
                 {
                     Marshal.FreeHGlobal(p);
@@ -897,12 +897,12 @@ namespace PKCS11Wrapper
                 // A batch shorter than 256 means the search is exhausted. A batch of exactly 256
                 // leads to one more call, which may return zero handles. For example, 300 objects
                 // take two calls: 256 at offset 0, then 44 at offset 1024, in a 2048-byte buffer.
-                if (objectCount < (maxObjectCount / sizeof(uint)))
+                if (objectCount < (maxObjectBytes / sizeof(uint)))
                     break;
 
                 // Grow by one batch's worth of bytes. ReAllocHGlobal may move the block, so p is
                 // reassigned and the next write offset is computed from the new address.
-                bufSize += maxObjectCount;
+                bufSize += maxObjectBytes;
                 p = Marshal.ReAllocHGlobal(p, (IntPtr)(bufSize));
 
             }
