@@ -2661,21 +2661,21 @@ namespace PKCS11Wrapper
         /// Works like sessionCountTxt, but zero is not special-cased. A memory amount of 0 prints
         /// as "0".
         /// </summary>
-        public static String memoryAmountTxt(uint sCount)
+        public static String memoryAmountTxt(uint amount)
         {
             String rt = "";
 
-            if (sCount == CK_UNAVAILABLE_INFORMATION)
+            if (amount == CK_UNAVAILABLE_INFORMATION)
             {
                 rt = "CK_UNAVAILABLE_INFORMATION";
             }
-            else if ((sCount & 0x80000000ul) == 0x80000000ul)
+            else if ((amount & 0x80000000ul) == 0x80000000ul)
             {
-                rt = sCount.ToString("X");
+                rt = amount.ToString("X");
             }
             else
             {
-                rt = sCount.ToString();
+                rt = amount.ToString();
             }
             return rt;
 
