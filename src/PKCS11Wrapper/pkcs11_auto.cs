@@ -506,13 +506,13 @@ namespace PKCS11Wrapper
         ref uint pulDataLen);
 
     /// <summary>
-    /// pSlot receives the slot that raised the event. pRserved must be IntPtr.Zero. Whether the
+    /// pSlot receives the slot that raised the event. pReserved must be IntPtr.Zero. Whether the
     /// call blocks depends on flags.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate uint NC_WaitForSlotEvent(uint flags,
         ref uint pSlot,
-        IntPtr pRserved);
+        IntPtr pReserved);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate uint NC_WrapKey(uint hSession,
