@@ -81,9 +81,9 @@ namespace DesktopCardService
         {
             SokratesImplementation r = new SokratesImplementation();
             r.p = new Pkcs11Wrapper();
-            if (r.p.LoadPKCS11(pkcsName) != (uint)Pkcs11Const.CKR_OK)
+            if (r.p.LoadPKCS11(pkcsName) != Pkcs11Const.CKR_OK)
                 return null;
-            if (r.p.W_Initialize((uint)0) != (uint)Pkcs11Const.CKR_OK)
+            if (r.p.W_Initialize(0) != Pkcs11Const.CKR_OK)
             {
                 r.p.UnloadPKCS11();
                 return null;
@@ -112,13 +112,13 @@ namespace DesktopCardService
 
             if (prefix != null)
                 s += prefix + ":";
-            if (error != (uint)Pkcs11Const.CKR_OK)
+            if (error != Pkcs11Const.CKR_OK)
                 s += error.ToString("X") + "H ";
 
             // Device error details are fetched only for CKR_FUNCTION_FAILED with a real session handle.
             // For any other result the session info is not queried.
-            if (ses != 0 && error == (uint)Pkcs11Const.CKR_FUNCTION_FAILED)
-                if (p.W_GetSessionInfo(ses, ref si) == (uint)Pkcs11Const.CKR_OK)
+            if (ses != 0 && error == Pkcs11Const.CKR_FUNCTION_FAILED)
+                if (p.W_GetSessionInfo(ses, ref si) == Pkcs11Const.CKR_OK)
                     s += "devError=" + si.ulDeviceError.ToString("X") + "H ";
 
             if (suffix != null)
@@ -173,7 +173,7 @@ namespace DesktopCardService
                     continue;
                 ri = new ReaderInfo();
                 ri.name = si.slotDescription;
-                if ((si.flags & (uint)Pkcs11Const.CKF_TOKEN_PRESENT) != 0)
+                if ((si.flags & Pkcs11Const.CKF_TOKEN_PRESENT) != 0)
                     ri.cardPresent = true;
                 else
                     ri.cardPresent = false;
@@ -255,7 +255,7 @@ namespace DesktopCardService
                     ci.cardIntNr = ti.utcTime;
                     ci.minPinLen = ti.ulMinPinLen;
                     ci.maxPinLen = ti.ulMaxPinLen;
-                    if ((ti.flags & (uint)Pkcs11Const.CKF_USER_PIN_INITIALIZED) != 0)
+                    if ((ti.flags & Pkcs11Const.CKF_USER_PIN_INITIALIZED) != 0)
                     {
                         ci.cardInitialized = true;
                         // The user PIN retry counter is read from the token's firmware version
@@ -278,13 +278,13 @@ namespace DesktopCardService
                     if (ti.ulMaxRwSessionCount >> 16 == 0xFFFF && (ti.ulMaxRwSessionCount & 0xFFFF) > 256 && (ti.ulMaxRwSessionCount & 0xFFFF) < 4096)
                     {
                         uint ses = 0;
-                        if (p.W_OpenSession(slotList[i], (uint)Pkcs11Const.CKF_SERIAL_SESSION, ref ses) == (uint)Pkcs11Const.CKR_OK)
+                        if (p.W_OpenSession(slotList[i], Pkcs11Const.CKF_SERIAL_SESSION, ref ses) == Pkcs11Const.CKR_OK)
                         {
                             // The buffer length is the lower 16 bits, so at most 4095 bytes are
                             // requested. The buffer is filled by W_GenerateRandom on a read-only
                             // session, and the result is stored Base64-encoded as cardCert.
                             byte[] d = new byte[ti.ulMaxRwSessionCount & 0xFFFF];
-                            if (p.W_GenerateRandom(ses, ref d) == (uint)Pkcs11Const.CKR_OK)
+                            if (p.W_GenerateRandom(ses, ref d) == Pkcs11Const.CKR_OK)
                                 ci.cardCert = Convert.ToBase64String(d);
                             p.W_CloseSession(ses);
                         }
@@ -362,7 +362,7 @@ namespace DesktopCardService
             // A read-write session is opened because callers may log in, create objects or destroy
             // objects. The caller owns ses and must close it.
             pkcsRes = p.W_OpenSession(slotID, (uint)(Pkcs11Const.CKF_SERIAL_SESSION | Pkcs11Const.CKF_RW_SESSION), ref ses);
-            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+            if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getSession.OpenSession", 0, pkcsRes, null);
                 return ERROR_PKCS;
@@ -384,13 +384,13 @@ namespace DesktopCardService
             WK_TOKEN_INFO ti = new WK_TOKEN_INFO();
 
             pkcsRes = p.W_GetSessionInfo(ses, ref si);
-            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+            if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getPinCounter.GetSessionInfo", 0, pkcsRes, null);
                 return ERROR_PKCS;
             }
             pkcsRes = p.W_GetTokenInfo(si.slotID, ref ti);
-            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+            if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getPinCounter.GetTokenInfo", 0, pkcsRes, null);
                 return ERROR_PKCS;
@@ -413,13 +413,13 @@ namespace DesktopCardService
             WK_TOKEN_INFO ti = new WK_TOKEN_INFO();
 
             pkcsRes = p.W_GetSessionInfo(ses, ref si);
-            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+            if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getPinMinMax.GetSessionInfo", 0, pkcsRes, null);
                 return ERROR_PKCS;
             }
             pkcsRes = p.W_GetTokenInfo(si.slotID, ref ti);
-            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+            if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getPinMinMax.GetTokenInfo", 0, pkcsRes, null);
                 return ERROR_PKCS;
@@ -443,21 +443,21 @@ namespace DesktopCardService
             
             if (so)
             {
-                pkcsRes = p.W_Login(ses, (uint)Pkcs11Const.CKU_SO, pin);
+                pkcsRes = p.W_Login(ses, Pkcs11Const.CKU_SO, pin);
                 switch (pkcsRes)
                 {
-                    case (uint)Pkcs11Const.CKR_OK:
+                    case Pkcs11Const.CKR_OK:
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_INVALID:
+                    case Pkcs11Const.CKR_PIN_INVALID:
                         err = ERROR_PUK_INVALID;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_LEN_RANGE:
+                    case Pkcs11Const.CKR_PIN_LEN_RANGE:
                         err = ERROR_PUK_LEN;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_INCORRECT:
+                    case Pkcs11Const.CKR_PIN_INCORRECT:
                         err = ERROR_PUK_INCORRECT;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_LOCKED:
+                    case Pkcs11Const.CKR_PIN_LOCKED:
                         err = ERROR_PUK_LOCKED;
                         break;
                     default:
@@ -467,21 +467,21 @@ namespace DesktopCardService
             }
             else
             {
-                pkcsRes = p.W_Login(ses, (uint)Pkcs11Const.CKU_USER, pin);
+                pkcsRes = p.W_Login(ses, Pkcs11Const.CKU_USER, pin);
                 switch (pkcsRes)
                 {
-                    case (uint)Pkcs11Const.CKR_OK:
+                    case Pkcs11Const.CKR_OK:
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_INVALID:
+                    case Pkcs11Const.CKR_PIN_INVALID:
                         err = ERROR_PIN_INVALID;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_LEN_RANGE:
+                    case Pkcs11Const.CKR_PIN_LEN_RANGE:
                         err = ERROR_PIN_LEN;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_INCORRECT:
+                    case Pkcs11Const.CKR_PIN_INCORRECT:
                         err = ERROR_PIN_INCORRECT;
                         break;
-                    case (uint)Pkcs11Const.CKR_PIN_LOCKED:
+                    case Pkcs11Const.CKR_PIN_LOCKED:
                         err = ERROR_PIN_LOCKED;
                         break;
                     default:
@@ -560,11 +560,11 @@ namespace DesktopCardService
                 uint[] objList;
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1), 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PUBLIC_KEY) 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1), 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY) 
                     },
                     out objList);
-                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                if (pkcsRes != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError("ListKeys.FindObjects", ses, pkcsRes, null);
                     err = ERROR_PKCS;
@@ -579,8 +579,8 @@ namespace DesktopCardService
                         // Only the key type is read first, so the type decides which extra
                         // attributes to request. Objects whose type read fails are skipped, not
                         // treated as an error.
-                        pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)Pkcs11Const.CKA_KEY_TYPE }, out attrs);
-                        if(pkcsRes != (uint)Pkcs11Const.CKR_OK || attrs == null)
+                        pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_KEY_TYPE }, out attrs);
+                        if(pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                         {
                             LogPkcsError("ListKeys.GetAttributeValue(type)", ses, pkcsRes, null);
                             continue;
@@ -590,9 +590,9 @@ namespace DesktopCardService
                             uint ktype = (uint)attrs[0].value;
                             switch (ktype)
                             {
-                                case (uint)Pkcs11Const.CKK_RSA:
-                                    pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)Pkcs11Const.CKA_MODULUS_BITS, (uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
-                                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK || attrs == null)
+                                case Pkcs11Const.CKK_RSA:
+                                    pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_MODULUS_BITS, Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
+                                    if (pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                                     {
                                         LogPkcsError("ListKeys.GetAttributeValue(RSA)", ses, pkcsRes, null);
                                         continue;
@@ -615,9 +615,9 @@ namespace DesktopCardService
                                     ki.param = ((uint)attrs[0].value).ToString();
                                     ki.value = Convert.ToBase64String((byte[])attrs[1].value);
                                     break;
-                                case (uint)Pkcs11Const.CKK_EC:
-                                    pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)Pkcs11Const.CKA_EC_PARAMS, (uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
-                                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK || attrs == null)
+                                case Pkcs11Const.CKK_EC:
+                                    pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_EC_PARAMS, Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
+                                    if (pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                                     {
                                         LogPkcsError("ListKeys.GetAttributeValue(EC)", ses, pkcsRes, null);
                                         continue;
@@ -648,7 +648,7 @@ namespace DesktopCardService
                             // A missing proof of generation is not an error. The key is listed
                             // without it.
                             pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)(Pkcs11Const.CKA_VENDOR_DEFINED + 1) }, out attrs);
-                            if (pkcsRes == (uint)Pkcs11Const.CKR_OK && attrs != null)
+                            if (pkcsRes == Pkcs11Const.CKR_OK && attrs != null)
                                 if(attrs.Length == 1) 
                                     if(attrs[0].value.GetType() == typeof(byte[]))
                                         ki.proofOfGeneration = Convert.ToBase64String((byte[])attrs[0].value);
@@ -686,11 +686,11 @@ namespace DesktopCardService
                 uint[] objList;
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1), 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_CERTIFICATE) 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1), 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE) 
                     },
                     out objList);
-                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                if (pkcsRes != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError("ListCerts.FindObjects", ses, pkcsRes, null);
                     err = ERROR_PKCS;
@@ -702,8 +702,8 @@ namespace DesktopCardService
                     CertInfo ci;
                     for (int i = 0; i < objList.Length; i++)
                     {
-                        pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)Pkcs11Const.CKA_VALUE }, out attrs);
-                        if (pkcsRes != (uint)Pkcs11Const.CKR_OK || attrs == null)
+                        pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_VALUE }, out attrs);
+                        if (pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                         {
                             LogPkcsError("ListCerts.GetAttributeValue(value)", ses, pkcsRes, null);
                             continue;
@@ -804,21 +804,21 @@ namespace DesktopCardService
                     pkcsRes = p.W_SetPIN(ses, oldPin, newPin);
                     switch (pkcsRes)
                     {
-                        case (uint)Pkcs11Const.CKR_OK:
+                        case Pkcs11Const.CKR_OK:
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_INVALID:
+                        case Pkcs11Const.CKR_PIN_INVALID:
                             if (so) err = ERROR_PUK_INVALID;
                             else err = ERROR_PIN_INVALID;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_LEN_RANGE:
+                        case Pkcs11Const.CKR_PIN_LEN_RANGE:
                             if (so) err = ERROR_PUK_LEN;
                             else err = ERROR_PIN_LEN;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_INCORRECT:
+                        case Pkcs11Const.CKR_PIN_INCORRECT:
                             if (so) err = ERROR_PUK_INCORRECT;
                             else err = ERROR_PIN_INCORRECT;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_LOCKED:
+                        case Pkcs11Const.CKR_PIN_LOCKED:
                             if (so) err = ERROR_PUK_LOCKED;
                             else err = ERROR_PIN_LOCKED;
                             break;
@@ -882,18 +882,18 @@ namespace DesktopCardService
                     pkcsRes = p.W_InitPIN(ses, newPin);
                     switch (pkcsRes)
                     {
-                        case (uint)Pkcs11Const.CKR_OK:
+                        case Pkcs11Const.CKR_OK:
                             // 3 is set first and then overwritten by the counter read below. If
                             // that read fails, 3 remains.
                             pinCounter = 3;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_INVALID:
+                        case Pkcs11Const.CKR_PIN_INVALID:
                             err = ERROR_PIN_INVALID;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_LEN_RANGE:
+                        case Pkcs11Const.CKR_PIN_LEN_RANGE:
                             err = ERROR_PIN_LEN;
                             break;
-                        case (uint)Pkcs11Const.CKR_PIN_INCORRECT:
+                        case Pkcs11Const.CKR_PIN_INCORRECT:
                             err = ERROR_PIN_INCORRECT;
                             break;
                         default:
@@ -968,7 +968,7 @@ namespace DesktopCardService
                         if (err == ERROR_OK)
                         {
                             pkcsRes = p.W_SetPIN(ses, puk, newPuk);
-                            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                            if (pkcsRes != Pkcs11Const.CKR_OK)
                             {
                                 LogPkcsError("SetPukPin(1)", ses, pkcsRes, null);
                                 err = ERROR_PKCS;
@@ -981,16 +981,16 @@ namespace DesktopCardService
                                 pkcsRes = p.W_InitPIN(ses, newPin);
                                 switch (pkcsRes)
                                 {
-                                    case (uint)Pkcs11Const.CKR_OK:
+                                    case Pkcs11Const.CKR_OK:
                                         pinCounter = 3;
                                         break;
-                                    case (uint)Pkcs11Const.CKR_PIN_INVALID:
+                                    case Pkcs11Const.CKR_PIN_INVALID:
                                         err = ERROR_PIN_INVALID;
                                         break;
-                                    case (uint)Pkcs11Const.CKR_PIN_LEN_RANGE:
+                                    case Pkcs11Const.CKR_PIN_LEN_RANGE:
                                         err = ERROR_PIN_LEN;
                                         break;
-                                    case (uint)Pkcs11Const.CKR_PIN_INCORRECT:
+                                    case Pkcs11Const.CKR_PIN_INCORRECT:
                                         err = ERROR_PIN_INCORRECT;
                                         break;
                                     default:
@@ -1077,25 +1077,25 @@ namespace DesktopCardService
                     byte[] seed = new byte[20];
                     new Random().NextBytes(seed);
                     pkcsRes = p.W_GenerateKeyPair(ses,
-                        new WK_MECHANISM((uint)Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN, null),
+                        new WK_MECHANISM(Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN, null),
                         new WK_ATTRIBUTE[] { 
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PUBLIC_KEY),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_KEY_TYPE, (uint)Pkcs11Const.CKK_RSA),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_MODULUS_BITS, keyLen),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_PUBLIC_EXPONENT, new byte[]{ 0x01, 0x00, 0x01 }),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, seed)
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_RSA),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS_BITS, keyLen),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_PUBLIC_EXPONENT, new byte[]{ 0x01, 0x00, 0x01 }),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         },
                         new WK_ATTRIBUTE[] {
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PRIVATE_KEY),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_KEY_TYPE, (uint)Pkcs11Const.CKK_RSA),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_PRIVATE, (byte)0x01),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
-                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, seed)
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_RSA),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, (byte)0x01),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         }, 
                         ref pubKey, ref privKey);
-                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                    if (pkcsRes != Pkcs11Const.CKR_OK)
                     {
                         LogPkcsError("GenerateRSAKeyPair.GenerateKeyPair", 0, pkcsRes, null);
                         err = ERROR_PKCS;
@@ -1103,8 +1103,8 @@ namespace DesktopCardService
                     else
                     {
                         WK_ATTRIBUTE[] attrs = null;
-                        pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { (uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
-                        if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                        pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
+                        if (pkcsRes != Pkcs11Const.CKR_OK)
                         {
                             LogPkcsError("GenerateRSAKeyPair.GetAttributeValue", 0, pkcsRes, null);
                             err = ERROR_PKCS;
@@ -1122,7 +1122,7 @@ namespace DesktopCardService
                             // The proof of generation is optional. A read failure is only logged
                             // and still leaves key set and err at ERROR_OK.
                             pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { (uint)(Pkcs11Const.CKA_VENDOR_DEFINED + 1) }, out attrs);
-                            if (pkcsRes != (uint)Pkcs11Const.CKR_OK || attrs == null)
+                            if (pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                                 LogPkcsError("GenerateRSAKeyPair.GetAttributeValue(CKA_VENDOR_DEFINED_1)", ses, pkcsRes, null);
                             else if (attrs.Length == 1)
                                 if (attrs[0].value.GetType() == typeof(byte[]))
@@ -1169,24 +1169,24 @@ namespace DesktopCardService
                     byte[] seed = new byte[20];
                     new Random().NextBytes(seed);
                     pkcsRes = p.W_GenerateKeyPair(ses,
-                        new WK_MECHANISM((uint)Pkcs11Const.CKM_EC_KEY_PAIR_GEN, null),
+                        new WK_MECHANISM(Pkcs11Const.CKM_EC_KEY_PAIR_GEN, null),
                         new WK_ATTRIBUTE[] { 
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PUBLIC_KEY),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_KEY_TYPE, (uint)Pkcs11Const.CKK_EC),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_EC_PARAMS, EcCurveName2Params(curve)),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, seed)
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_EC),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_PARAMS, EcCurveName2Params(curve)),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         },
                         new WK_ATTRIBUTE[] {
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PRIVATE_KEY),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_KEY_TYPE, (uint)Pkcs11Const.CKK_EC),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_PRIVATE, (byte)0x01),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, seed)
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_EC),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, (byte)0x01),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         }, 
                         ref pubKey, ref privKey);
-                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                    if (pkcsRes != Pkcs11Const.CKR_OK)
                     {
                         LogPkcsError("GenerateECKeyPair.GenerateKeyPair", 0, pkcsRes, null);
                         err = ERROR_PKCS;
@@ -1194,8 +1194,8 @@ namespace DesktopCardService
                     else
                     {
                         WK_ATTRIBUTE[] attrs = null;
-                        pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { (uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
-                        if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                        pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { Pkcs11Const.CKA_PUBLIC_KEY_INFO }, out attrs);
+                        if (pkcsRes != Pkcs11Const.CKR_OK)
                         {
                             LogPkcsError("GenerateECKeyPair.GetAttributeValue", 0, pkcsRes, null);
                             err = ERROR_PKCS;
@@ -1243,11 +1243,11 @@ namespace DesktopCardService
                 // key is searched for after login.
                 pkcsRes = p.W_FindObjects(ses,
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PUBLIC_KEY),
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO, Convert.FromBase64String(keyValue))
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_PUBLIC_KEY_INFO, Convert.FromBase64String(keyValue))
                     }, 
                     out objList);
-                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                if (pkcsRes != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError("DeleteKeyPair.FindObjects(pub)", 0, pkcsRes, null);
                     err = ERROR_PKCS;
@@ -1258,8 +1258,8 @@ namespace DesktopCardService
                 {
                     uint pubKey = objList[0], privKey;
                     WK_ATTRIBUTE[] attrs;
-                    pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { (uint)Pkcs11Const.CKA_ID }, out attrs);
-                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                    pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { Pkcs11Const.CKA_ID }, out attrs);
+                    if (pkcsRes != Pkcs11Const.CKR_OK)
                     {
                         LogPkcsError("DeleteKeyPair.GetAttributeValue(pub)", 0, pkcsRes, null);
                         err = ERROR_PKCS;
@@ -1276,11 +1276,11 @@ namespace DesktopCardService
                         {
                             pkcsRes = p.W_FindObjects(ses, 
                                 new WK_ATTRIBUTE[] { 
-                                    new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PRIVATE_KEY),
-                                    new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, keyID)
+                                    new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY),
+                                    new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID)
                                 }, 
                                 out objList);
-                            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                            if (pkcsRes != Pkcs11Const.CKR_OK)
                             {
                                 LogPkcsError("DeleteKeyPair.FindObjects(priv)", 0, pkcsRes, null);
                                 err = ERROR_PKCS;
@@ -1294,7 +1294,7 @@ namespace DesktopCardService
                                 {
                                     privKey = objList[0];
                                     pkcsRes = p.W_DestroyObject(ses, privKey);
-                                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                                    if (pkcsRes != Pkcs11Const.CKR_OK)
                                     {
                                         LogPkcsError("DeleteKeyPair.DestroyObject(priv)", 0, pkcsRes, null);
                                         err = ERROR_PKCS;
@@ -1302,7 +1302,7 @@ namespace DesktopCardService
                                     }
                                 }
                                 pkcsRes = p.W_DestroyObject(ses, pubKey);
-                                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                                if (pkcsRes != Pkcs11Const.CKR_OK)
                                 {
                                     LogPkcsError("DeleteKeyPair.DestroyObject(pub)", 0, pkcsRes, null);
                                     err = ERROR_PKCS;
@@ -1316,20 +1316,20 @@ namespace DesktopCardService
                                     certDeleted = false;
                                     if (p.W_FindObjects(ses, 
                                         new WK_ATTRIBUTE[] { 
-                                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_CERTIFICATE),
-                                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, keyID)
+                                            new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE),
+                                            new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID)
                                         }, 
-                                        out objList) == (uint)Pkcs11Const.CKR_OK)
+                                        out objList) == Pkcs11Const.CKR_OK)
                                             if(objList.Length != 0)
                                             {
                                                 int c = 0;
                                                 for (int i = 0; i < objList.Length; i++)
-                                                    if (p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)Pkcs11Const.CKA_VALUE }, out attrs) == (uint)Pkcs11Const.CKR_OK)
+                                                    if (p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_VALUE }, out attrs) == Pkcs11Const.CKR_OK)
                                                         if (attrs.Length == 1)
                                                             if (attrs[0].value.GetType() == typeof(byte[]))
                                                             {
                                                                 UnregisterCertificate((byte[])attrs[0].value);
-                                                                if (p.W_DestroyObject(ses, objList[i]) == (uint)Pkcs11Const.CKR_OK)
+                                                                if (p.W_DestroyObject(ses, objList[i]) == Pkcs11Const.CKR_OK)
                                                                     c++;
                                                             }
                                                 if (c == objList.Length)
@@ -1466,11 +1466,11 @@ namespace DesktopCardService
             {
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_PUBLIC_KEY),
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_PUBLIC_KEY_INFO, pubKey)
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_PUBLIC_KEY_INFO, pubKey)
                     }, 
                     out objList);
-                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                if (pkcsRes != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError("StoreCertificate.FindObjects(pub)", 0, pkcsRes, null);
                     err = ERROR_PKCS;
@@ -1479,8 +1479,8 @@ namespace DesktopCardService
                     err = ERROR_OBJECT_NOT_FOUND;
                 else
                 {
-                    pkcsRes = p.W_GetAttributeValue(ses, objList[0], new uint[] { (uint)Pkcs11Const.CKA_ID }, out attrs);
-                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                    pkcsRes = p.W_GetAttributeValue(ses, objList[0], new uint[] { Pkcs11Const.CKA_ID }, out attrs);
+                    if (pkcsRes != Pkcs11Const.CKR_OK)
                     {
                         LogPkcsError("StoreCertificate.GetAttributeValue(pub)", 0, pkcsRes, null);
                         err = ERROR_PKCS;
@@ -1494,11 +1494,11 @@ namespace DesktopCardService
                         keyID = (byte[])attrs[0].value;
                         pkcsRes = p.W_FindObjects(ses, 
                             new WK_ATTRIBUTE[] { 
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_CERTIFICATE),
-                                new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, keyID)
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID)
                             }, 
                             out objList);
-                        if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                        if (pkcsRes != Pkcs11Const.CKR_OK)
                         {
                             LogPkcsError("StoreCertificate.FindObjects(cert)", 0, pkcsRes, null);
                             err = ERROR_PKCS;
@@ -1514,14 +1514,14 @@ namespace DesktopCardService
                                 // find it by that ID. The label is the subject common name.
                                 pkcsRes = p.W_CreateObject(ses,
                                     new WK_ATTRIBUTE[] {
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_TOKEN, (byte)1),
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_CERTIFICATE),
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CERTIFICATE_TYPE, (uint)Pkcs11Const.CKC_X_509),
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, keyID),
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_LABEL, subject_cn),
-                                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_VALUE, cert)
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CERTIFICATE_TYPE, Pkcs11Const.CKC_X_509),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_LABEL, subject_cn),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_VALUE, cert)
                                     }, ref obj);
-                                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                                if (pkcsRes != Pkcs11Const.CKR_OK)
                                 {
                                     LogPkcsError("StoreCertificate.CreateObject", 0, pkcsRes, null);
                                     err = ERROR_PKCS;
@@ -1560,11 +1560,11 @@ namespace DesktopCardService
                 uint[] objList;
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_CLASS, (uint)Pkcs11Const.CKO_CERTIFICATE),
-                        new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_VALUE, Convert.FromBase64String(certValue))
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE),
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_VALUE, Convert.FromBase64String(certValue))
                     },
                     out objList);
-                if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                if (pkcsRes != Pkcs11Const.CKR_OK)
                 {
                     LogPkcsError("DeleteCertificate.FindObjects(cert)", 0, pkcsRes, null);
                     err = ERROR_PKCS;
@@ -1575,8 +1575,8 @@ namespace DesktopCardService
                 {
                     uint cert = objList[0];
                     WK_ATTRIBUTE[] attrs;
-                    pkcsRes = p.W_GetAttributeValue(ses, cert, new uint[] { (uint)Pkcs11Const.CKA_ID }, out attrs);
-                    if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                    pkcsRes = p.W_GetAttributeValue(ses, cert, new uint[] { Pkcs11Const.CKA_ID }, out attrs);
+                    if (pkcsRes != Pkcs11Const.CKR_OK)
                     {
                         LogPkcsError("DeleteCertificate.GetAttributeValue(cert)", 0, pkcsRes, null);
                         err = ERROR_PKCS;
@@ -1592,7 +1592,7 @@ namespace DesktopCardService
                         if (err == ERROR_OK)
                         {
                             pkcsRes = p.W_DestroyObject(ses, cert);
-                            if (pkcsRes != (uint)Pkcs11Const.CKR_OK)
+                            if (pkcsRes != Pkcs11Const.CKR_OK)
                             {
                                 LogPkcsError("DeleteCertificate.DestroyObject(cert)", 0, pkcsRes, null);
                                 err = ERROR_PKCS;
@@ -1610,14 +1610,14 @@ namespace DesktopCardService
                                     // if all of them were removed.
                                     if (p.W_FindObjects(ses, 
                                         new WK_ATTRIBUTE[] { 
-                                            new WK_ATTRIBUTE((uint)Pkcs11Const.CKA_ID, keyID)
+                                            new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID)
                                         }, 
-                                        out objList) == (uint)Pkcs11Const.CKR_OK)
+                                        out objList) == Pkcs11Const.CKR_OK)
                                             if(objList.Length != 0)
                                             {
                                                 int c = 0;
                                                 for (int i = 0; i < objList.Length; i++)
-                                                    if (p.W_DestroyObject(ses, objList[i]) == (uint)Pkcs11Const.CKR_OK)
+                                                    if (p.W_DestroyObject(ses, objList[i]) == Pkcs11Const.CKR_OK)
                                                         c++;
                                                 if (c == objList.Length)
                                                     keysDeleted = true;
