@@ -361,7 +361,7 @@ namespace DesktopCardService
 
             // A read-write session is opened because callers may log in, create objects or destroy
             // objects. The caller owns ses and must close it.
-            pkcsRes = p.W_OpenSession(slotID, (uint)(Pkcs11Const.CKF_SERIAL_SESSION | Pkcs11Const.CKF_RW_SESSION), ref ses);
+            pkcsRes = p.W_OpenSession(slotID, Pkcs11Const.CKF_SERIAL_SESSION | Pkcs11Const.CKF_RW_SESSION, ref ses);
             if (pkcsRes != Pkcs11Const.CKR_OK)
             {
                 LogPkcsError("getSession.OpenSession", 0, pkcsRes, null);
@@ -560,7 +560,7 @@ namespace DesktopCardService
                 uint[] objList;
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1), 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE), 
                         new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY) 
                     },
                     out objList);
@@ -647,7 +647,7 @@ namespace DesktopCardService
                                 break;
                             // A missing proof of generation is not an error. The key is listed
                             // without it.
-                            pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { (uint)(Pkcs11Const.CKA_VENDOR_DEFINED + 1) }, out attrs);
+                            pkcsRes = p.W_GetAttributeValue(ses, objList[i], new uint[] { Pkcs11Const.CKA_VENDOR_DEFINED + 1 }, out attrs);
                             if (pkcsRes == Pkcs11Const.CKR_OK && attrs != null)
                                 if(attrs.Length == 1) 
                                     if(attrs[0].value.GetType() == typeof(byte[]))
@@ -686,7 +686,7 @@ namespace DesktopCardService
                 uint[] objList;
                 pkcsRes = p.W_FindObjects(ses, 
                     new WK_ATTRIBUTE[] { 
-                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1), 
+                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE), 
                         new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE) 
                     },
                     out objList);
@@ -1079,7 +1079,7 @@ namespace DesktopCardService
                     pkcsRes = p.W_GenerateKeyPair(ses,
                         new WK_MECHANISM(Pkcs11Const.CKM_RSA_PKCS_KEY_PAIR_GEN, null),
                         new WK_ATTRIBUTE[] { 
-                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_RSA),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS_BITS, keyLen),
@@ -1087,11 +1087,11 @@ namespace DesktopCardService
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         },
                         new WK_ATTRIBUTE[] {
-                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_RSA),
-                            new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, (byte)0x01),
-                            new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, Pkcs11Const.CK_TRUE),
+                            new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, Pkcs11Const.CK_TRUE),
                             new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         }, 
                         ref pubKey, ref privKey);
@@ -1121,7 +1121,7 @@ namespace DesktopCardService
                             key.value = Convert.ToBase64String((byte[])attrs[0].value);
                             // The proof of generation is optional. A read failure is only logged
                             // and still leaves key set and err at ERROR_OK.
-                            pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { (uint)(Pkcs11Const.CKA_VENDOR_DEFINED + 1) }, out attrs);
+                            pkcsRes = p.W_GetAttributeValue(ses, pubKey, new uint[] { Pkcs11Const.CKA_VENDOR_DEFINED + 1 }, out attrs);
                             if (pkcsRes != Pkcs11Const.CKR_OK || attrs == null)
                                 LogPkcsError("GenerateRSAKeyPair.GetAttributeValue(CKA_VENDOR_DEFINED_1)", ses, pkcsRes, null);
                             else if (attrs.Length == 1)
@@ -1171,18 +1171,18 @@ namespace DesktopCardService
                     pkcsRes = p.W_GenerateKeyPair(ses,
                         new WK_MECHANISM(Pkcs11Const.CKM_EC_KEY_PAIR_GEN, null),
                         new WK_ATTRIBUTE[] { 
-                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_EC),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_PARAMS, EcCurveName2Params(curve)),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         },
                         new WK_ATTRIBUTE[] {
-                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_KEY_TYPE, Pkcs11Const.CKK_EC),
-                                new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, (byte)0x01),
-                                new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, (byte)0x01),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, Pkcs11Const.CK_TRUE),
+                                new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, Pkcs11Const.CK_TRUE),
                                 new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, seed)
                         }, 
                         ref pubKey, ref privKey);
@@ -1514,7 +1514,7 @@ namespace DesktopCardService
                                 // find it by that ID. The label is the subject common name.
                                 pkcsRes = p.W_CreateObject(ses,
                                     new WK_ATTRIBUTE[] {
-                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, (byte)1),
+                                        new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE),
                                         new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE),
                                         new WK_ATTRIBUTE(Pkcs11Const.CKA_CERTIFICATE_TYPE, Pkcs11Const.CKC_X_509),
                                         new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyID),
