@@ -61,14 +61,6 @@ namespace DesktopCardService
 
         private const UInt32 NO_SESSION = 179;
 
-        private const byte CK_TRUE = 1;
-
-        private const UInt32 CLASS_CERTIFICATE = 1;
-        private const UInt32 CLASS_PUBLIC_KEY = 2;
-        private const UInt32 CLASS_PRIVATE_KEY = 3;
-
-        private const UInt32 CERT_TYPE_X509 = 0;
-
         private static readonly byte[] RSA_F4Exponent = { 0x01, 0x00, 0x01 };
 
         private static readonly byte[] EcOid_P256 = { 0x06, 0x08, 0x2A, 0x86, 0x48, 0xCE, 0x3D, 0x03, 0x01, 0x07 };
@@ -369,7 +361,7 @@ namespace DesktopCardService
                 }
             }
 
-            return 0;
+            return ERROR_OK;
         }
 
         /// <summary>
@@ -415,7 +407,7 @@ namespace DesktopCardService
                 // For these login results the token info is read again so that cInfo.flags and
                 // pinLocked reflect the new retry state. The PIN dialog loop relies on pinLocked
                 // to stop retrying.
-                if ((rv == 0xA0) || (rv == 0xA1) || (rv == 0xA2) || (rv == 0xA4))
+                if ((rv == Pkcs11Const.CKR_PIN_INCORRECT) || (rv == Pkcs11Const.CKR_PIN_INVALID) || (rv == Pkcs11Const.CKR_PIN_LEN_RANGE) || (rv == Pkcs11Const.CKR_PIN_LOCKED))
                 {
                     rv = cInfo.p.W_GetTokenInfo(cInfo.slotID, ref tokenInfo);
                     if (rv != 0)
@@ -460,22 +452,20 @@ namespace DesktopCardService
             Random rnd = new Random();
             rnd.NextBytes(keyId);
 
-            UInt32 pubClass = CLASS_PUBLIC_KEY;
-            UInt32 privClass = CLASS_PRIVATE_KEY;
-            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, pubClass));
-            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ENCRYPT, CK_TRUE));
-            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_VERIFY, CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, Pkcs11Const.CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ENCRYPT, Pkcs11Const.CK_TRUE));
+            pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_VERIFY, Pkcs11Const.CK_TRUE));
             pubTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyId));
 
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, privClass));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_DECRYPT, CK_TRUE));
-            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SIGN, CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_PRIVATE, Pkcs11Const.CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODIFIABLE, Pkcs11Const.CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SENSITIVE, Pkcs11Const.CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_DECRYPT, Pkcs11Const.CK_TRUE));
+            privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_SIGN, Pkcs11Const.CK_TRUE));
             privTpl.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_ID, keyId));
 
             if (keyAlg == ALG_RSA)
@@ -618,7 +608,7 @@ namespace DesktopCardService
         // run leaves no orphan keys. The memory check looks at the last PKCS#11 return value,
         // which is the one from the step that failed.
         exit:
-            if (retVal != 0)
+            if (retVal != ERROR_OK)
             {//DESTROY KEYS
                 if (hPubKey != Pkcs11Const.CK_INVALID_HANDLE)
                 {
@@ -689,7 +679,7 @@ namespace DesktopCardService
 
             cards = new List<CardInfo>();
             rv = ListCards(pMinevel, ref cards);
-            if (rv != 0)
+            if (rv != ERROR_OK)
             {
                 return rv;
             }
@@ -831,7 +821,7 @@ namespace DesktopCardService
                 return ERROR_CERTIFICATE_DATA;
             }
             
-            return 0;
+            return ERROR_OK;
         }
 
         /// <summary>
@@ -919,7 +909,7 @@ namespace DesktopCardService
                 return ERROR_CERTIFICATE_DATA;
             }
 
-            return 0;
+            return ERROR_OK;
         }
 
         /// <summary>
@@ -932,12 +922,12 @@ namespace DesktopCardService
             UInt32[] objs;
             List<WK_ATTRIBUTE> attrs = new List<WK_ATTRIBUTE>();
 
-            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, CK_TRUE));
-            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, CLASS_PUBLIC_KEY));
+            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE));
+            attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PUBLIC_KEY));
             switch (keyAlg)
             {
                 case ALG_RSA:
-                    attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS, (byte[])keyValue));
+                    attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_MODULUS, keyValue));
                     break;
                 case ALG_EC:
                     attrs.Add(new WK_ATTRIBUTE(Pkcs11Const.CKA_EC_PARAMS, getECOidByKeyLen(keyLen)));
@@ -1007,8 +997,8 @@ namespace DesktopCardService
             }
             rv32 = cInfo.p.W_FindObjects(hSes,
                 new WK_ATTRIBUTE[] { 
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ), 
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_CERTIFICATE )
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE ), 
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE )
                 },
                 out objs);
             if (rv32 != Pkcs11Const.CKR_OK)
@@ -1047,7 +1037,7 @@ namespace DesktopCardService
                 {
                     string xLog = "certificate found on card. sn:";
                     string sn, subject, issuer, validity;
-                    if (parseCertificate((byte[])attrs[0].value, out sn, out subject, out issuer, out validity) == 0)
+                    if (parseCertificate((byte[])attrs[0].value, out sn, out subject, out issuer, out validity) == ERROR_OK)
                     {
                         xLog += sn;
                     }
@@ -1142,8 +1132,8 @@ namespace DesktopCardService
 
             rv32 = cInfo.p.W_FindObjects(hSes,
                 new WK_ATTRIBUTE[] { 
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ), 
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_PRIVATE_KEY ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE ), 
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_PRIVATE_KEY ),
                     new WK_ATTRIBUTE( Pkcs11Const.CKA_ID, pubId )
                 },
                 out objs);
@@ -1180,11 +1170,11 @@ namespace DesktopCardService
             rv32 = cInfo.p.W_CreateObject( hSes,
                 new WK_ATTRIBUTE[] 
                 { 
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, CK_TRUE ),
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, CLASS_CERTIFICATE ),
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CERTIFICATE_TYPE, CERT_TYPE_X509 ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_TOKEN, Pkcs11Const.CK_TRUE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_CERTIFICATE_TYPE, Pkcs11Const.CKC_X_509 ),
                     new WK_ATTRIBUTE( Pkcs11Const.CKA_ID, pubId ),
-                    new WK_ATTRIBUTE( Pkcs11Const.CKA_MODIFIABLE, CK_TRUE ),
+                    new WK_ATTRIBUTE( Pkcs11Const.CKA_MODIFIABLE, Pkcs11Const.CK_TRUE ),
                     new WK_ATTRIBUTE( Pkcs11Const.CKA_LABEL, label ),
                     new WK_ATTRIBUTE( Pkcs11Const.CKA_SUBJECT, certSubject ),
                     new WK_ATTRIBUTE( Pkcs11Const.CKA_ISSUER, certIssuer ),
