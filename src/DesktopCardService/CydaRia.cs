@@ -680,24 +680,24 @@ namespace DesktopCardService
 		}
 
 		/// <summary>
-		/// Maps signer result codes to protocol status strings; 1 and every unknown code become
-		/// internal_error.
+		/// Maps signer result codes to protocol status strings; ERROR_INTERNAL and every unknown
+		/// code become internal_error.
 		/// </summary>
 		private static string SignerError2Status(int sError)
 		{
 			switch(sError)
 			{
-				case 0:
+				case SignerImplementation.ERROR_OK:
 					return STATUS_OK;
-				case 2:
+				case SignerImplementation.ERROR_CERT_NOT_FOUND:
 					return STATUS_CERTIFICATE_NOT_FOUND;
-				case 3:
+				case SignerImplementation.ERROR_KEY_NOT_FOUND:
 					return STATUS_KEY_NOT_FOUND;
-				case 4:
+				case SignerImplementation.ERROR_CANCELLED:
 					return STATUS_USER_CANCELLED;
-				case 5:
+				case SignerImplementation.ERROR_AUTHENTICATION_FAILED:
 					return STATUS_AUTH_FAILED;
-				case 6:
+				case SignerImplementation.ERROR_CRYPTO_DEVICE_FAILED:
 					return STATUS_DEVICE_FAILED;
 				default:
 					return STATUS_INTERNAL_ERROR;
@@ -759,7 +759,7 @@ namespace DesktopCardService
 					}
 					imp_status = imp.ListCerts(certFilter, removableKeysOnly, out certList);
 					response = "{\"status\":\"" + SignerError2Status(imp_status) + "\"";
-					if(imp_status==0)
+					if(imp_status==SignerImplementation.ERROR_OK)
 					{
 						response += ",\"result\":[";
 						if (certList != null)
@@ -842,9 +842,9 @@ namespace DesktopCardService
 						break;
 					}
 					SignerImplementation.Signature[] signs = null;
-					int imp_ret2 = imp.SignHash(certSn, hashType, hashes, out signs);
-					response = "{\"status\":\"" + SignerError2Status(imp_ret2) + "\"";
-					if(imp_ret2==0)
+					int imp_sign_status = imp.SignHash(certSn, hashType, hashes, out signs);
+					response = "{\"status\":\"" + SignerError2Status(imp_sign_status) + "\"";
+					if(imp_sign_status==SignerImplementation.ERROR_OK)
 					{
 						response += ",\"result\":[";
 						for(int i=0; i<signs.Length; i++)

@@ -14,7 +14,7 @@ namespace DesktopCardService
 		private CancellationTokenSource can;
 
 		private Socket serverSock;
-		private Socket clientCock;
+		private Socket clientSock;
 
 		/// <summary>
 		/// A single Receive returns at most 16384 bytes. Anything longer is left for the next call.
@@ -86,7 +86,7 @@ namespace DesktopCardService
 				serverSock = new Socket(IPAddress.Any.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 				serverSock.Bind(serverEP);
 				serverSock.Listen(1);
-				clientCock = serverSock.Accept();
+				clientSock = serverSock.Accept();
 			}
 			catch (Exception e)
 			{
@@ -105,8 +105,8 @@ namespace DesktopCardService
 			{
 				// Errors while closing the client are ignored so the listening socket is still
 				// released.
-				clientCock.Shutdown(SocketShutdown.Both);
-				clientCock.Close();
+				clientSock.Shutdown(SocketShutdown.Both);
+				clientSock.Close();
 			}
 			catch { }
 
@@ -140,7 +140,7 @@ namespace DesktopCardService
 				try
 				{
 					Byte[] bytes = new Byte[maxDataLen];
-					Int32 recBytes = clientCock.Receive(bytes);
+					Int32 recBytes = clientSock.Receive(bytes);
 
 					// Zero bytes means the peer closed the connection. It is treated as a failure
 					// so the loop cannot spin forever.
@@ -185,7 +185,7 @@ namespace DesktopCardService
 			try
 			{
 				Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(respString);
-				clientCock.Send(bytes);
+				clientSock.Send(bytes);
 			}
 			catch (Exception e)
 			{
@@ -201,12 +201,12 @@ namespace DesktopCardService
 
 		bool ServerInterface.IsConnected()
 		{
-			MainForm.mLog.Log(false, "client socket state: " + clientCock.Connected.ToString());
-			return clientCock.Connected;
+			MainForm.mLog.Log(false, "client socket state: " + clientSock.Connected.ToString());
+			return clientSock.Connected;
 		}
 
 		/// <summary>
-		/// ERROR_OTHER and any unlisted code both map to internal_error.
+		/// ERROR_INTERNAL and any unlisted code both map to internal_error.
 		/// </summary>
 		private static string PkcsError2Status(int pkcsError)
 		{

@@ -23,10 +23,10 @@ namespace DesktopCardService
 
 			rName = readerName;
 			cType = cardType;
-			// For card type 1 the number is shown in four groups of four, e.g. "1234567812345678"
+			// For a Minevel card the number is shown in four groups of four, e.g. "1234567812345678"
 			// becomes "1234 5678 1234 5678". A number shorter than 16 characters makes Substring
 			// throw, and it is then shown unchanged. Characters past the sixteenth are not shown.
-			if (cardType == 1)
+			if (cardType == NqcertmgrImplementation.Card_Type_Minevel)
 			{
 				try
 				{
@@ -53,23 +53,23 @@ namespace DesktopCardService
 		{
 			switch (alg)
 			{
-				case 1: return "RSA";
-				case 2: return "ECC";
+				case NqcertmgrImplementation.ALG_RSA: return "RSA";
+				case NqcertmgrImplementation.ALG_EC: return "ECC";
 			}
 
 			return "";
 		}
 
 		/// <summary>
-		/// Algorithm 1 shows the bare length, algorithm 2 adds a "P" prefix, e.g. 256 gives "P256".
+		/// RSA shows the bare length, EC adds a "P" prefix, e.g. 256 gives "P256".
 		/// Other ids give an empty string.
 		/// </summary>
 		private string getAlgParam(int alg, int len)
 		{
 			switch (alg)
 			{
-				case 1: return len.ToString();
-				case 2: return "P" + len.ToString();
+				case NqcertmgrImplementation.ALG_RSA: return len.ToString();
+				case NqcertmgrImplementation.ALG_EC: return "P" + len.ToString();
 			}
 
 			return "";

@@ -333,40 +333,40 @@ namespace DesktopCardService
         }
 
         /// <summary>
-        /// Maps imp result codes to protocol status strings. Unlisted codes such as 3, 8 and 13
-        /// fall through to internal_error.
+        /// Maps imp result codes to protocol status strings. Unlisted codes such as
+        /// ERROR_NOT_SUPPORTED and ERROR_PKCS_LIBRARY fall through to internal_error.
         /// </summary>
         private static string PkcsError2Status(int sError)
         {
             switch (sError)
             {
-                case 0:
+                case NqcertmgrImplementation.ERROR_OK:
                     return STATUS_OK;
-                case 1:
+                case NqcertmgrImplementation.ERROR_PKCS:
                     return STATUS_PKCS_ERROR;
-                case 2:
+                case NqcertmgrImplementation.ERROR_CARD_NOT_FOUND:
                     return STATUS_CARD_NOT_FOUND;
-                case 4:
+                case NqcertmgrImplementation.ERROR_PIN_LOCKED:
                     return STATUS_PIN_LOCKED;
-                case 6:
+                case NqcertmgrImplementation.ERROR_CARD_NOT_INITIALIZED:
                     return STATUS_CARD_NOT_INITIALIZED;
-                case 7:
+                case NqcertmgrImplementation.ERROR_INTERNAL:
                     return STATUS_INTERNAL_ERROR;
-                case 5:
+                case NqcertmgrImplementation.ERROR_PIN_INCORRECT:
                     return STATUS_AUTH_FAILED;
-                case 10:
+                case NqcertmgrImplementation.ERROR_CERTIFICATE_EXIST:
                     return STATUS_CERTIFICATE_EXIST;
-                case 11:
+                case NqcertmgrImplementation.ERROR_DEVICE_FAILED:
                     return STATUS_DEVICE_FAILED;
-                case 9:
+                case NqcertmgrImplementation.ERROR_KEY_NOT_FOUND:
                     return STATUS_KEY_NOT_FOUND;
-                case 12:
+                case NqcertmgrImplementation.ERROR_USER_CANCELLED:
                     return STATUS_USER_CANCELLED;
-                case 14:
+                case NqcertmgrImplementation.ERROR_KEY_NOT_SUPPORTED:
                     return STATUS_KEY_NOT_SUPPORTED;
-                case 15:
+                case NqcertmgrImplementation.ERROR_CERTIFICATE_DATA:
                     return STATUS_CERTIFICATE_DATA;
-                case 16:
+                case NqcertmgrImplementation.ERROR_DEVICE_MEMORY:
                     return STATUS_DEVICE_MEMORY;
             }
             return STATUS_INTERNAL_ERROR;
@@ -448,7 +448,7 @@ namespace DesktopCardService
                     {
 
 
-                        int alg2 = 0;
+                        int keyAlg = 0;
                         int keyLen = 0;
                         response = "{\"taskId\":\"" + task + "\",";
                         if (alg == null)
@@ -462,27 +462,27 @@ namespace DesktopCardService
                         switch (alg)
                         {
                             case KEY_ALG_RSA2048:
-                                alg2 = 1;
+                                keyAlg = NqcertmgrImplementation.ALG_RSA;
                                 keyLen = 2048;
                                 break;
                             case KEY_ALG_RSA3072:
-                                alg2 = 1;
+                                keyAlg = NqcertmgrImplementation.ALG_RSA;
                                 keyLen = 3072;
                                 break;
                             case KEY_ALG_RSA4096:
-                                alg2 = 1;
+                                keyAlg = NqcertmgrImplementation.ALG_RSA;
                                 keyLen = 4096;
                                 break;
                             case KEY_ALG_EC_P256:
-                                alg2 = 2;
+                                keyAlg = NqcertmgrImplementation.ALG_EC;
                                 keyLen = 256;
                                 break;
                             case KEY_ALG_EC_P384:
-                                alg2 = 2;
+                                keyAlg = NqcertmgrImplementation.ALG_EC;
                                 keyLen = 384;
                                 break;
                             case KEY_ALG_EC_P521:
-                                alg2 = 2;
+                                keyAlg = NqcertmgrImplementation.ALG_EC;
                                 keyLen = 521;
                                 break;
                             default:
@@ -490,17 +490,17 @@ namespace DesktopCardService
                                     + "\",\"comment\":\"parameter 'key_alg' has invalid value\"}";
                                 break;
                         }
-                        // alg2 stays 0 only in the default branch above, which has already closed
+                        // keyAlg stays 0 only in the default branch above, which has already closed
                         // the JSON with an error status.
-                        if (alg2 == 0)
+                        if (keyAlg == 0)
                         {
                             break;
                         }
 
                         int ret;
-                        // Key generation always uses card type 1.
-                        int cardType = 1;
-                        ret = imp.GenerateKeyPair(alg2, keyLen, cardType, out string cardModel, out string cardId, out byte[] csr);
+                        // Key generation always asks for a smart card key.
+                        int keyFlags = NqcertmgrImplementation.ALG_FLAG_SMARTCARD;
+                        ret = imp.GenerateKeyPair(keyAlg, keyLen, keyFlags, out string cardModel, out string cardId, out byte[] csr);
 
                         response += "\"status\":\"" + PkcsError2Status(ret) + "\"";
                         if (ret == ERROR_OK)
