@@ -169,7 +169,7 @@ namespace DesktopCardService
         uint error;
         // uint.MaxValue means "no slot chosen yet", so a real slot with that ID could not be
         // selected.
-        uint tokenIx = uint.MaxValue;
+        uint tokenSlot = uint.MaxValue;
         uint[] slots;
         WK_TOKEN_INFO ti = new WK_TOKEN_INFO();
         bool pres_label=false;
@@ -200,34 +200,34 @@ namespace DesktopCardService
           {
             case CERT_TYPE_AUTHENTICATION:
               if (ti.label.ToLower().Contains(TOKEN_LABEL_AUTHENTICATION))
-                 tokenIx = slots[i];
+                 tokenSlot = slots[i];
               break;
             case CERT_TYPE_PRESENCE:
               if (ti.label.ToLower().Contains(TOKEN_LABEL_PRESENCE))
-                tokenIx = slots[i];
+                tokenSlot = slots[i];
               break;
             case CERT_TYPE_AUTHORIZATION:
               if (ti.label.ToLower().Contains(TOKEN_LABEL_AUTHORIZATION))
-                tokenIx = slots[i];
+                tokenSlot = slots[i];
               break;
             case CERT_TYPE_QUALIFIED:
               if (ti.label.ToLower().Contains(TOKEN_LABEL_QUALIFIED))
-                tokenIx = slots[i];
+                tokenSlot = slots[i];
               break;
           }
 
           // The loop stops at the first match, so any later matching slots are ignored.
-          if (tokenIx != uint.MaxValue) break;
+          if (tokenSlot != uint.MaxValue) break;
         }//slots
 
-        if (tokenIx == uint.MaxValue)
+        if (tokenSlot == uint.MaxValue)
         {
             if (pres_label) return ERROR_CERTIFICATE_NOT_FOUND;
             else return ERROR_EDO_NOT_FOUND;
         }
           
          
-        error = p.W_OpenSession(tokenIx, Pkcs11Const.CKF_SERIAL_SESSION, ref ses);
+        error = p.W_OpenSession(tokenSlot, Pkcs11Const.CKF_SERIAL_SESSION, ref ses);
         if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("getSession.OpenSession", 0, error, null);
@@ -260,7 +260,7 @@ namespace DesktopCardService
         // reports ERROR_PKCS.
         i = ERROR_PKCS;
 
-        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, (object)Pkcs11Const.CKO_DATA) }, out objList);
+        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_DATA) }, out objList);
         if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("GetCitizenData.FindObjects", 0, error, null);
@@ -341,7 +341,7 @@ namespace DesktopCardService
 
         i = ERROR_PKCS;
 
-        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, (object)Pkcs11Const.CKO_CERTIFICATE) }, out objList);
+        error = p.W_FindObjects(ses, new WK_ATTRIBUTE[] { new WK_ATTRIBUTE(Pkcs11Const.CKA_CLASS, Pkcs11Const.CKO_CERTIFICATE) }, out objList);
         if (error != Pkcs11Const.CKR_OK)
         {
           LogPkcsError("GetCertificate.FindObjects", ses, error, null);

@@ -320,7 +320,7 @@ namespace DesktopCardService
 
             if (imp == null)
             {
-              response = "{\"status\":\"pkcs_library\"}";
+              response = "{\"status\":\"" + STATUS_PKCS_LIBRARY_ERROR + "\"}";
               return true;
             }
 
@@ -403,7 +403,7 @@ namespace DesktopCardService
                   {
                     // errorText is non-empty here, so the caller also sees the reason even though
                     // true is returned.
-                    response = "{\"status\":\"invalid_parameter\",\"comment\":\""+errorText+"\"}";
+                    response = "{\"status\":\"" + STATUS_PARAMETER_INVALID + "\",\"comment\":\""+errorText+"\"}";
                     break;
                   }
 

@@ -230,8 +230,6 @@ namespace DesktopCardService
 		/// </summary>
 		private int certType2Imp(string certType)
 		{
-			int t = Int32.MaxValue;
-
 			switch (certType.ToLower())
 			{
 				case (CERT_TYPE_PRESENCE): return EdoImplementation.CERT_TYPE_PRESENCE;
@@ -242,7 +240,7 @@ namespace DesktopCardService
 					break;
 			}
 
-			return t;
+			return Int32.MaxValue;
 		}
 
 		bool ServerInterface.ProcessRequest(string request, byte[] key, ref int iv, out string response, out string errorText)
