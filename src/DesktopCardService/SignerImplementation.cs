@@ -111,13 +111,13 @@ namespace DesktopCardService
         private bool isPrivKeyAccessible(X509Certificate2 x509)
         {
             string provName = getCertProvName(x509);
-            bool check = true;
+            bool skipCheck = true;
             if (certProvWhiteList.IndexOf(provName) != -1)
             {
-                check = false;
+                skipCheck = false;
             }
 
-            if (check)
+            if (skipCheck)
             {
                 // not check key
                 return true;
@@ -189,9 +189,9 @@ namespace DesktopCardService
         /// certificates. If the store cannot be opened or is empty, retVal stays null and ERROR_OK
         /// is still returned.
         /// </summary>
-        public int ListCerts(string filter,bool privKeyAssessible,out CertInfo[] retVal)
+        public int ListCerts(string filter,bool privKeyAccessible,out CertInfo[] retVal)
         {
-            int ret = 0;
+            int ret = ERROR_OK;
             retVal = null;
             X509Certificate2Collection coll = new X509Certificate2Collection();
             X509Store store = new X509Store(StoreName.My);
@@ -229,7 +229,7 @@ namespace DesktopCardService
                                 continue;
                             }
                         }
-                        if (!privKeyAssessible || isPrivKeyAccessible(item))
+                        if (!privKeyAccessible || isPrivKeyAccessible(item))
                         {
                             coll.Add(item);
                             cnt++;
