@@ -14,29 +14,29 @@ namespace DesktopCardService {
 
         private void AboutForm_Shown(object sender, EventArgs e) {
             Icon = Properties.Resources.css;
-            pbLogo.Image = (Image)Properties.Resources.css_logo;
+            pbLogo.Image = Properties.Resources.css_logo;
 
-            this.Text = Lang.GetText(0);
-            tpAbout.Text = Lang.GetText(1);
-            tpConfig.Text = Lang.GetText(2);
-            tpLicence.Text = Lang.GetText(3);
+            this.Text = Lang.GetText(Lang.AppNameUser);
+            tpAbout.Text = Lang.GetText(Lang.TabPageAbout);
+            tpConfig.Text = Lang.GetText(Lang.TabPageConfig);
+            tpLicence.Text = Lang.GetText(Lang.TabPageLicence);
 
-            lAppNameAndVersion.Text = Lang.GetText(0)  + " v." + Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            bClose.Text = Lang.GetText(10);
-            lAppName.Text = Lang.GetText(0) + " v." + Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            gbLogs.Text = Lang.GetText(11);
-            bShowLogFolder.Text = Lang.GetText(12);
-            cbDeleteLogs.Text = Lang.GetText(13);
-            lDays.Text = Lang.GetText(14);
+            lAppNameAndVersion.Text = Lang.GetText(Lang.AppNameUser)  + " v." + Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            bClose.Text = Lang.GetText(Lang.BClose);
+            lAppName.Text = Lang.GetText(Lang.AppNameUser) + " v." + Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            gbLogs.Text = Lang.GetText(Lang.ConfigLogsGroup);
+            bShowLogFolder.Text = Lang.GetText(Lang.ConfigLogsShowFolder);
+            cbDeleteLogs.Text = Lang.GetText(Lang.ConfigLogsDeleteOldLogs);
+            lDays.Text = Lang.GetText(Lang.ConfigLogsDeleteOldLogsDays);
 
-            gbProxy.Text = Lang.GetText(20);
-            cbUseProxy.Text = Lang.GetText(21);
-            lProxyAddr.Text = Lang.GetText(22);
-            lProxyPort.Text = Lang.GetText(23);
-            lProxyUser.Text = Lang.GetText(24);
-            lProxyPass.Text = Lang.GetText(25);
+            gbProxy.Text = Lang.GetText(Lang.ConfigProxyGroup);
+            cbUseProxy.Text = Lang.GetText(Lang.ConfigProxyEnabled);
+            lProxyAddr.Text = Lang.GetText(Lang.ConfigProxyAddress);
+            lProxyPort.Text = Lang.GetText(Lang.ConfigProxyPort);
+            lProxyUser.Text = Lang.GetText(Lang.ConfigProxyUser);
+            lProxyPass.Text = Lang.GetText(Lang.ConfigProxyPass);
 
-            bConfigSave.Text = Lang.GetText(30);
+            bConfigSave.Text = Lang.GetText(Lang.ConfigSave);
 
 
             tc.SelectedTab = tpConfig; // wybór przed usunięciem pozostałych zakładek pokazuje ją i wczytuje ustawienia (showConfig)
@@ -104,7 +104,7 @@ namespace DesktopCardService {
                         throw new Exception();
                     }
                 } catch {
-                    MessageBox.Show(Lang.GetText(101), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(Lang.GetText(Lang.ConfigProxyDataErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     tProxyAddr.Focus();
                     return;
                 }
@@ -117,7 +117,7 @@ namespace DesktopCardService {
                         // setter.
                         proxyUri.Port = Convert.ToInt32(tProxyPort.Text);
                     } catch {
-                        MessageBox.Show(Lang.GetText(101), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(Lang.GetText(Lang.ConfigProxyDataErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         tProxyPort.Focus();
                         return;
                     }
@@ -128,7 +128,7 @@ namespace DesktopCardService {
                     try {
                         proxyUri.UserName = tProxyUser.Text;
                     } catch {
-                        MessageBox.Show(Lang.GetText(101), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(Lang.GetText(Lang.ConfigProxyDataErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         tProxyUser.Focus();
                         return;
                     }
@@ -138,7 +138,7 @@ namespace DesktopCardService {
                 if(tProxyPass.Text != "") {
                     // A password is accepted only together with a user name.
                     if(tProxyUser.Text == "") {
-                        MessageBox.Show(Lang.GetText(101), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(Lang.GetText(Lang.ConfigProxyDataErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         tProxyUser.Focus();
                         return;
                     }
@@ -146,7 +146,7 @@ namespace DesktopCardService {
                     try {
                         proxyUri.Password = tProxyPass.Text;
                     } catch {
-                        MessageBox.Show(Lang.GetText(101), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(Lang.GetText(Lang.ConfigProxyDataErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         tProxyPass.Focus();
                         return;
                     }
@@ -180,7 +180,7 @@ namespace DesktopCardService {
                         
             // Config already holds the new values even when Save fails.
             if(!Config.Save()) {
-                MessageBox.Show(Lang.GetText(100), Lang.GetText(0), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(Lang.GetText(Lang.ConfigSaveErrorMsg), Lang.GetText(Lang.AppNameUser), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
