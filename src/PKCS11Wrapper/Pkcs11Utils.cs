@@ -244,7 +244,7 @@ namespace PKCS11Wrapper
                             }
                             else
                             {
-                                wAttr.value = (byte)Marshal.ReadByte(cAttr.pValue);
+                                wAttr.value = Marshal.ReadByte(cAttr.pValue);
                             }
                         }
                         break;
