@@ -116,7 +116,7 @@ namespace DesktopCardService
             requ.Accept = ACCEPT_JSON;
             requ.UserAgent = "Mozilla/5.0";
 
-            string body2;
+            string responseBody;
 
             try
             {
@@ -202,23 +202,23 @@ namespace DesktopCardService
                 requ.ContentLength = 0;
             }
 
-            body2 = "";
+            responseBody = "";
 
             try
             {
                 var resp = requ.GetResponse() as HttpWebResponse;
                 // The body is read before the status check, so a non-200 reply still has its text
                 // available.
-                body2 = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                responseBody = new StreamReader(resp.GetResponseStream()).ReadToEnd();
                 if (resp.StatusCode != HttpStatusCode.OK)
                 {
                     throw new WebException("http.error." + resp.StatusCode.ToString());
                 }
-                if (body2 == null)
+                if (responseBody == null)
                 {
-                    body2 = "";
+                    responseBody = "";
                 }
-                response = body2;
+                response = responseBody;
 
             }
             catch (WebException e)
@@ -227,17 +227,17 @@ namespace DesktopCardService
                 // errors, so that failure is swallowed and the message is simply left out.
                 try
                 {
-                    body2 = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
-                    if (body2 == null)
+                    responseBody = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                    if (responseBody == null)
                     {
-                        body2 = "";
+                        responseBody = "";
                     }
                 } catch { }
 
                 exceptionText = "[RC:5] " + e.Message + ";status:" + e.Status.ToString();
-                if (body2 != "")
+                if (responseBody != "")
                 {
-                    exceptionText += ";message: " + body2; 
+                    exceptionText += ";message: " + responseBody; 
                 }
                 exceptionText += ";details:\n" + e.ToString();
                 return false;
