@@ -128,7 +128,7 @@ namespace DesktopCardService
 		{
 			exceptionText = "";
 
-			int t1 = System.Environment.TickCount;
+			int tick = System.Environment.TickCount;
 
 			reqString = null;
 
@@ -159,7 +159,7 @@ namespace DesktopCardService
 				}
 				catch (Exception e)
 				{
-					MainForm.mLog.Log(false, "failed. reason: " + e.Message, t1);
+					MainForm.mLog.Log(false, "failed. reason: " + e.Message, tick);
 					exceptionText = e.Message;
 					return false;
 				}
@@ -167,7 +167,7 @@ namespace DesktopCardService
 				break;
 			}
 
-			MainForm.mLog.Log(false, "ok", t1);
+			MainForm.mLog.Log(false, "ok", tick);
 			MainForm.mLog.Log(false, "received:" + reqString);
 
 			return true;
@@ -177,7 +177,7 @@ namespace DesktopCardService
 		{
 			exceptionText = "";
 
-			int t1 = System.Environment.TickCount;
+			int tick = System.Environment.TickCount;
 
 			MainForm.mLog.Log(false, "sending:" + respString);
 			MainForm.mLog.Log(false, "send... ", false);
@@ -189,12 +189,12 @@ namespace DesktopCardService
 			}
 			catch (Exception e)
 			{
-				MainForm.mLog.Log(false, "failed. reason: " + e.Message, t1);
+				MainForm.mLog.Log(false, "failed. reason: " + e.Message, tick);
 				exceptionText = e.Message;
 				return false;
 			}
 
-			MainForm.mLog.Log(false, "ok", t1);
+			MainForm.mLog.Log(false, "ok", tick);
 
 			return true;
 		}
