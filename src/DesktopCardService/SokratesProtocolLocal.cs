@@ -121,7 +121,7 @@ namespace DesktopCardService
 		{
 			exceptionText = "";
 
-			int t1 = System.Environment.TickCount;
+			int tick = System.Environment.TickCount;
 
 			reqString = null;
 
@@ -147,7 +147,7 @@ namespace DesktopCardService
 				}
 				catch (Exception e)
 				{
-					MainForm.mLog.Log(false, "failed. reason: " + e.Message, t1);
+					MainForm.mLog.Log(false, "failed. reason: " + e.Message, tick);
 					exceptionText = e.Message;
 					return false;
 				}
@@ -155,7 +155,7 @@ namespace DesktopCardService
 				break;
 			}
 
-			MainForm.mLog.Log(false, "ok", t1);
+			MainForm.mLog.Log(false, "ok", tick);
 			MainForm.mLog.Log(false, "received:" + reqString);
 
 			return true;
@@ -165,7 +165,7 @@ namespace DesktopCardService
 		{
 			exceptionText = "";
 
-			int t1 = System.Environment.TickCount;
+			int tick = System.Environment.TickCount;
 
 			MainForm.mLog.Log(false, "sending:" + respString);
 			MainForm.mLog.Log(false, "send... ", false);
@@ -177,12 +177,12 @@ namespace DesktopCardService
 			}
 			catch (Exception e)
 			{
-				MainForm.mLog.Log(false, "failed. reason: " + e.Message, t1);
+				MainForm.mLog.Log(false, "failed. reason: " + e.Message, tick);
 				exceptionText = e.Message;
 				return false;
 			}
 
-			MainForm.mLog.Log(false, "ok", t1);
+			MainForm.mLog.Log(false, "ok", tick);
 
 			return true;
 		}
